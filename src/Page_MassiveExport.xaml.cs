@@ -1,0 +1,204 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Navigation;
+
+namespace appServicesPKI{
+    /// <summary>
+    /// Lógica de interacción para Page_MassiveExport.xaml
+    /// </summary>
+    public partial class Page_MassiveExport : Page{
+        public int     Cant_Param = 0;
+        public string[]Str_Param = new string[60];
+        public object[]Obj_Param = new object[60];
+
+        public string   strDB;	            // Nombre de la Base de Datos MSSql Server
+        public DataSet  dsDB;		        // DataSet 
+        public cmDB_app cmd;        	    // Acceso a la base de datos cmDB
+
+        public string connStr_root;         // Cadena de conexión a SQL SERVER con la instancia
+        public string pSiteFTPaddress;      // Dirección del sitio FTP (id) en AppServices
+        public string pSiteFTPpath;         // Aplicación FTP del sitio FTP en AppServices
+        public string pSiteFTPuser;         // Usuario en FTP del sitio FTP en AppServices
+        public string pSiteFTPpassword;     // Clave en FTP del sitio FTP en AppServices
+        public string acpSiteURL;           // Dirección del sitio FTP (url) en AppServices
+        public string acpConnStr;           // Cadena de conexión a SQL SERVER sobre la Base de Datos
+        public string acpVersion;           // Versión de la Aplicación
+        public string acpCompany;
+        public bool   CargaDDL;             // Control de recarga de DDLs
+
+        // PKI Helper
+        public X509Certificate2 cert;
+
+        public Page_MassiveExport(){
+            InitializeComponent();
+            // Nombre del Usuario Logoneado
+            lbLoginName.Content     = (string)Application.Current.Properties["acpLoginName"];
+            lbLoginUserName.Content = (string)Application.Current.Properties["acpLoginUserName"];
+            lbdbAccess.Content      = (string)Application.Current.Properties["acpDataBase"];
+            acpSiteURL = (string)Application.Current.Properties["acpSiteURL"];
+            acpConnStr = (string)Application.Current.Properties["acpConnStr"];
+            acpVersion = (string)Application.Current.Properties["acpVersion"];
+            acpCompany = (string)Application.Current.Properties["acpCompanyCode"];
+
+            BitmapImage bi3 = new BitmapImage();
+            // BitmapImage.UriSource must be in a BeginInit/EndInit block.
+            bi3.BeginInit();
+            bi3.UriSource = new Uri(acpSiteURL + "LogoClienteServices.png", UriKind.Absolute);
+            bi3.EndInit();
+            // Set the image source.
+            ImageClient.Source = bi3;
+
+            lbVersion.Content = acpVersion;
+
+            CargaDDL = false;
+
+            // inicializa los controles
+            InitializeVariable();
+
+        }
+        private void InitializeVariable(){
+
+            lbMsg.Visibility    = Visibility.Hidden;
+            lb20.Visibility     = Visibility.Hidden;
+            lb21.Visibility     = Visibility.Hidden;
+            lb22.Visibility     = Visibility.Hidden;
+            lb21_nro.Visibility = Visibility.Hidden;
+            lb22_nro.Visibility = Visibility.Hidden;
+
+            tbDir.Text = "";
+            tbPassword.Password = "";
+        }
+
+        private void buExport_Click(object sender, EventArgs e){
+            DateTime Fecha = Convert.ToDateTime("01/01/2000");
+            string dir = tbDir.Text + "\\";
+            var folder = new DirectoryInfo(dir);
+
+            if (tbDir.Text==""){
+                lbMsg.Visibility = Visibility.Visible;
+                lbMsg.Content = "Debe definir un directorio de salida.";
+                return;
+            }
+            if (!folder.Exists){
+                lbMsg.Visibility = Visibility.Visible;
+                lbMsg.Content = "No existe el directorio de salida especificado.";
+                return;
+            }
+            if (folder.GetFiles().Count()>0){
+                lbMsg.Visibility = Visibility.Visible;
+                lbMsg.Content = "Por seguridad, el directorio de salida debe estar vacío.";
+                return;
+            }
+            if (tbPassword.Password==""){
+                lbMsg.Visibility = Visibility.Visible;
+                lbMsg.Content = "Debe colocar una contraseña de protección para la Clave Privada.";
+                return;
+            }
+            if (tbDate.Text==""){
+                lbMsg.Visibility = Visibility.Visible;
+                lbMsg.Content = "Debe colocar una fecha de selección.";
+                return;
+            }
+            bool WrongDate = true;
+            try{
+                Fecha = Convert.ToDateTime(tbDate.Text);
+            }
+            catch (Exception){
+                WrongDate = false;
+                lbMsg.Visibility = Visibility.Visible;
+                lbMsg.Content = "Debe colocar una fecha válida.";
+            }
+            if (WrongDate) {
+
+                string serialNumber = "";
+                int countOK         = 0;
+                int countBad        = 0;
+                string strPassword  = tbPassword.Password;
+                X509Store store     = new X509Store();
+            
+                if (rb_EStoreUser.IsChecked == true) {
+                    // Open the personal store for the current user.
+                    store = new X509Store(StoreLocation.CurrentUser);
+                }
+                if (rb_EStoreLocal.IsChecked == true) {
+                    // Open the personal store for the current machine.
+                    store = new X509Store(StoreLocation.LocalMachine);
+                }
+
+                store.Open(OpenFlags.ReadOnly);
+                foreach (X509Certificate2 cert1 in store.Certificates){
+                    cert = (X509Certificate2)cert1;
+                    if (Convert.ToDateTime(cert.GetEffectiveDateString())>=Fecha) {
+                        var parts = cert1.Subject.Split(',');
+                        for (int i = 0; i < parts.Length; i++) if (parts[i].Contains("SERIALNUMBER=")) serialNumber = parts[i].Replace("SERIALNUMBER=", "").Trim();
+                        try
+                        {
+                            byte[] bytes = cert1.Export(X509ContentType.Pfx, strPassword);
+                            File.WriteAllBytes(dir+serialNumber + ".PFX", bytes);
+                            countOK++;
+                        }
+                        catch (System.Security.Cryptography.CryptographicException)
+                        {
+                            countBad++;
+                        }
+                    }
+                }
+
+                int total = countOK + countBad;
+                lbMsg.Foreground = Brushes.Green;
+                lbMsg.Visibility = Visibility.Visible;
+                lbMsg.Content = total.ToString() + " Certificados Procesados";
+                buExport.Visibility = Visibility.Hidden;
+                lb21_nro.Content = countOK.ToString();
+                lb22_nro.Content = countBad.ToString();
+                lb20.Visibility = Visibility.Visible;
+                lb21.Visibility = Visibility.Visible;
+                lb22.Visibility = Visibility.Visible;
+                lb21_nro.Visibility = Visibility.Visible;
+                lb22_nro.Visibility = Visibility.Visible;
+
+                //Guardar logs
+                DateTime FechaMysql = Convert.ToDateTime("31/12/2099");
+                string FechaNow = System.DateTime.Now.Year.ToString() + System.DateTime.Now.Month.ToString().PadLeft(2, '0') + System.DateTime.Now.Day.ToString().PadLeft(2, '0') + " " + System.DateTime.Now.Hour.ToString() + ":" + System.DateTime.Now.Minute.ToString();
+                object[] tObj4 = new object[9];
+                tObj4[0] = acpCompany;
+                tObj4[1] = FechaNow;
+                tObj4[2] = "CERT_EMASS";
+                tObj4[3] = "E";
+                tObj4[4] = lbLoginName.Content;
+                tObj4[5] = store.Location.ToString();
+                if (store.Location.ToString().Length>25)
+                    tObj4[5] = store.Location.ToString().Substring(0, 25);
+                tObj4[6] = FechaMysql.Year.ToString() + FechaMysql.Month.ToString().PadLeft(2, '0') + FechaMysql.Day.ToString().PadLeft(2, '0');
+                tObj4[7] = cert != null ? cert.Issuer : "";
+                if (cert != null && cert.Issuer.Length > 50)
+                    tObj4[7] = cert.Issuer.Substring(0, 50);
+                tObj4[8] = "Exportación Masiva de Certificados";
+
+                cmInsertElement_app cmI = new cmInsertElement_app();
+                cmI.Insert_Element(acpConnStr, tObj4, "cynovo_TrustAudit", 9);
+                
+
+            }
+        }
+        public void gfOut(object sender, RoutedEventArgs e){
+            Application.Current.Shutdown();
+        }
+
+        private void buCancel_Click(object sender, RoutedEventArgs e){
+            Uri destino = new Uri("Page_Principal.xaml", UriKind.Relative);
+            NavigationService.Navigate(destino);
+        }
+
+        private void buExit_Click(object sender, RoutedEventArgs e){
+            Application.Current.Shutdown();
+        }
+    }
+}

@@ -1,0 +1,266 @@
+using System.Linq ; //Provee clases y interfaces que admiten consultas
+using System.Windows ; //Proporciona clases y miembros para elementos comunes del sistema operativo Windows(tipos, interfaces)
+using System.Security.Cryptography.X509Certificates ; //Clases para importar, exportar, almacenar y administrar certificados digitales X.509.
+using System ; //Tipos fundamentales, eventos y manejadores de eventos, interfaces, atributos y excepciones de tiempo en tiempo de ejecución.
+using System.IO ; //FileStream, Clase que admite la lectura y escritura en archivos y otros objetos de flujo de bytes.
+using Org.BouncyCastle.Utilities.Encoders;
+using System.Text;
+using Org.BouncyCastle.Asn1;
+using System.Security.Cryptography;
+using System.Windows.Forms;
+using Org.BouncyCastle.X509;
+using System.Net;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Math;
+
+namespace SignerDocuments
+{
+    public class SeekerCert
+    {
+        public X509Certificate2 certSelected;
+        public bool CertificateFound;
+        public int kFound;
+        public string[,] Data_Table;
+        public X509Certificate2Collection collection;
+
+        public void Seek_Certificate(string pUser, string pIssuerName, string pStoreCert, bool seekRevoke, out X509Certificate2 pObjCert, out string pStatus)
+        {
+            pObjCert = null;
+            pStatus = "";
+            CertificateFound = false;
+
+            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            if (pStoreCert == "Local")
+            {
+                store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            }
+
+            if (pUser == "" & pIssuerName != "")
+            {
+                store.Open(OpenFlags.ReadOnly);
+                X509Certificate2Collection enumerator_PIIN = store.Certificates.Find(X509FindType.FindByIssuerName, pIssuerName, true);
+                X509Certificate2Collection collection_ = X509Certificate2UI.SelectFromCollection(enumerator_PIIN, "Seleccionar el Certificado para Firmar", "Pulse en Propiedades para ver el Titular", X509SelectionFlag.SingleSelection);
+
+                if (collection_.Count > 0)
+                {
+                    try
+                    {
+                        X509Certificate2Enumerator eee = collection_.GetEnumerator();
+                        eee.MoveNext();
+                        certSelected = eee.Current;
+
+                        bool revocado = RevokeAnalize(new X509CertificateParser().ReadCertificate(certSelected.GetRawCertData()));
+
+                        if (!revocado | !seekRevoke)
+                        {
+                            if (certSelected.HasPrivateKey)
+                            {
+                                CertificateFound = true;
+                                pObjCert = certSelected;
+                                pStatus = "OK";
+                            }
+                            else
+                            {
+                                pStatus = "Certificado sin clave privada";
+                            }
+                        }
+                        else
+                        {
+                            pStatus = "Certificado revocado";
+                        }
+
+                    }
+                    catch (Exception ex)
+                    {
+                        pStatus = "No pudo recuperarse el certificado";
+                    }
+                }
+                else
+                {
+                    pStatus = "No hay certificados para esa AC";
+                }
+            }
+            if (pUser != "" & pIssuerName != "")
+            {
+                store.Open(OpenFlags.ReadOnly);
+                collection = store.Certificates.Find(X509FindType.FindByIssuerName, pIssuerName, true);
+                X509Certificate2Enumerator enumerator_PIIN = collection.GetEnumerator();
+                Data_Table = new string[collection.Count, 1];
+                while (enumerator_PIIN.MoveNext())
+                {
+                    X509Certificate2 current = enumerator_PIIN.Current;
+                    Data_Table[collection.IndexOf(current), 0] = current.Subject;
+                }
+                int kFoundOne = 0;
+                for (int k = 0; k < collection.Count; k++)
+                {
+                    string[] xy = Data_Table[k, 0].Split(',');
+                    for (int i = 0; i < xy.Length; i++)
+                    {
+                        if (xy[i].Contains("SERIALNUMBER") && xy[i].Contains(pUser.Trim()))
+                        {
+                            CertificateFound = true;
+                            kFoundOne = k;
+                        }
+                    }
+                }
+                if (CertificateFound)
+                {
+                    certSelected = new X509Certificate2(collection[kFoundOne].Handle);
+
+                    bool revocado = RevokeAnalize(new X509CertificateParser().ReadCertificate(certSelected.GetRawCertData()));
+
+                    if (!revocado | !seekRevoke)
+                    {
+                        if (certSelected.HasPrivateKey)
+                        {
+                            CertificateFound = true;
+                            pObjCert = certSelected;
+                            pStatus = "OK";
+                        }
+                        else
+                        {
+                            pStatus = "Certificado sin clave privada";
+                        }
+                    }
+                    else
+                    {
+                        pStatus = "Certificado revocado";
+                    }
+                }
+                else
+                {
+                    pStatus = "No hay un certificado para ese usuario y esa AC";
+                }
+            }
+            if (pUser == "" & pIssuerName == "")
+            {
+                store.Open(OpenFlags.ReadOnly);
+                collection = store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
+                var enumerator_All = X509Certificate2UI.SelectFromCollection(collection, "Seleccionar el Certificado para Firmar", "Pulse en Propiedades para ver el Titular", X509SelectionFlag.SingleSelection);
+                if (enumerator_All.Count > 0)
+                {
+                    try
+                    {
+                        X509Certificate2Enumerator eee = enumerator_All.GetEnumerator();
+                        eee.MoveNext();
+                        certSelected = eee.Current;
+                        new X509CertificateParser().ReadCertificate(certSelected.GetRawCertData());
+
+                        if (!seekRevoke)
+                        {
+                            if (certSelected.HasPrivateKey)
+                            {
+                                CertificateFound = true;
+                                pObjCert = certSelected;
+                                pStatus = "OK";
+                            }
+                            else
+                            {
+                                pStatus = "Certificado sin clave privada";
+                            }
+                        }
+                        else
+                        {
+                            pStatus = "Certificado revocado";
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        pStatus = "No pudo recuperarse el certificado";
+                    }
+                }
+                else
+                {
+                    pStatus = "No hay certificados vigentes";
+                }
+            }
+            if (pUser != "" & pIssuerName == "")
+            {
+                store.Open(OpenFlags.ReadOnly);
+                collection = (store.Certificates);
+                var enumerator_ALL = collection.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
+                Data_Table = new string[collection.Count, 1];
+                X509Certificate2Enumerator enumerator_ = collection.GetEnumerator();
+                while (enumerator_.MoveNext())
+                {
+                    X509Certificate2 current = enumerator_.Current;
+                    Data_Table[collection.IndexOf(current), 0] = current.Subject;
+                }
+                kFound = 0;
+                for (int kAF = 0; kAF < collection.Count; kAF++)
+                {
+                    string[] xy = Data_Table[kAF, 0].Split(',');
+                    for (int i = 0; i < xy.Length; i++)
+                    {
+                        if (xy[i].Contains("SERIALNUMBER") && xy[i].Contains(pUser.Trim()))
+                        {
+                            CertificateFound = true;
+                            kFound = kAF;
+                        }
+                    }
+                }
+                if (CertificateFound)
+                {
+                    certSelected = new X509Certificate2(collection[kFound].Handle);
+
+                    bool revocado = RevokeAnalize(new X509CertificateParser().ReadCertificate(certSelected.GetRawCertData()));
+
+                    if (!revocado | !seekRevoke)
+                    {
+                        if (certSelected.HasPrivateKey)
+                        {
+                            CertificateFound = true;
+                            pObjCert = certSelected;
+                            pStatus = "OK";
+                        }
+                        else
+                        {
+                            pStatus = "Certificado sin clave privada";
+                        }
+                    }
+                    else
+                    {
+                        pStatus = "Certificado revocado";
+                    }
+                }
+                else
+                {
+                    pStatus = "No hay un certificado para ese usuario";
+                }
+            }
+        }
+        
+        //REVOCAR/REVOKE  -------- 
+        static private bool RevokeAnalize(Org.BouncyCastle.X509.X509Certificate certi)
+        {
+            bool revocado = false;
+            try
+            {
+                DerObjectIdentifier oid = new DerObjectIdentifier("2.5.29.31");
+                Asn1OctetString obj = certi.GetExtensionValue(oid); //MI OID es el "2.5.29.31"
+                byte[] oidc = obj.GetEncoded();
+                string url = System.Text.Encoding.UTF8.GetString(oidc); //Directorio que contiene URL de publicaion de CRL                
+                int start = url.IndexOf("http");
+                int last = url.IndexOf(".crl") - start + 4;
+                url = url.Substring(start, last);
+
+                WebClient webClient = new WebClient();
+                byte[] data = webClient.DownloadData(url);
+                var crl = new X509CrlParser().ReadCrl(data);
+                revocado = crl.IsRevoked(certi);
+            }
+            catch (Exception ex)
+            {
+            }
+            return revocado;
+        }
+
+
+    }
+}
