@@ -90,9 +90,9 @@ namespace appServicesPKI
       }
 
       strDB = "SELECT * FROM cynovo_TrustAudit " +
-              "WHERE taCertificateAuthority = @taCertificateAuthority " +
+              "WHERE taSubject = @taCertificateAuthority " +
               "AND taCompany = @taCompany " +
-              "AND taSubject = 'Grupo de Confianza'";
+              "AND taAppCode = 'CERT_GROUP'";
 
       cmd = new cmDB_app();
 

@@ -277,7 +277,7 @@ namespace appServicesPKI
         {
             bool result = true;
 
-            string connStr_cynovo = "Data Source=203.0.113.10,1433;Initial Catalog=reality4_cynovo;user=cynovo2;password=YOUR_DB_PASSWORD";
+            string connStr_cynovo = (string)System.Windows.Application.Current.Properties["acpConnStrMail"];
 
             // generar la fecha_hora_ser
             string prFecha_Hora_Seg = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0') +

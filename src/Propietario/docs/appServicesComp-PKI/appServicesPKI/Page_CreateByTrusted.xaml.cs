@@ -228,7 +228,7 @@ namespace appServicesPKI {
             }
         }
 
-        private static string CmdSafe(string value)
+        internal static string CmdSafe(string value)
         {
             if (value == null)
             {
