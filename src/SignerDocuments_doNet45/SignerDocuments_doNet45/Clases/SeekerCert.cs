@@ -111,7 +111,7 @@ namespace SignerDocuments
                 }
                 if (CertificateFound)
                 {
-                    certSelected = new X509Certificate2(collection[kFoundOne].Handle);
+                    certSelected = new X509Certificate2(collection[kFoundOne]);
 
                     bool revocado = RevokeAnalize(new X509CertificateParser().ReadCertificate(certSelected.GetRawCertData()));
 
@@ -207,7 +207,7 @@ namespace SignerDocuments
                 }
                 if (CertificateFound)
                 {
-                    certSelected = new X509Certificate2(collection[kFound].Handle);
+                    certSelected = new X509Certificate2(collection[kFound]);
 
                     bool revocado = RevokeAnalize(new X509CertificateParser().ReadCertificate(certSelected.GetRawCertData()));
 

@@ -62,10 +62,7 @@ namespace SignerDocuments
             try
             {
                 X509Certificate2 x509Certificate2 = new X509Certificate2(certSelected);
-                X509Certificate2 x509Certificate21 = new X509Certificate2(new X509Certificate2(x509Certificate2.RawData, "", X509KeyStorageFlags.UserKeySet))
-                {
-                    PrivateKey = x509Certificate2.PrivateKey
-                };
+                X509Certificate2 x509Certificate21 = new X509Certificate2(x509Certificate2);
                 SignedXml signedXml = new SignedXml(xmlDocument)
                 {
                     SigningKey = x509Certificate21.PrivateKey
