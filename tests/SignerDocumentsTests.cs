@@ -1,0 +1,129 @@
+extern alias lgpl;
+
+using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Xml;
+using SignerDocuments;
+using Xunit;
+using LgplPdfReader = lgpl::iTextSharp.text.pdf.PdfReader;
+
+namespace Security.Tests
+{
+    public class SignerDocumentsTests
+    {
+        public SignerDocumentsTests()
+        {
+            if (System.Windows.Application.Current == null)
+            {
+                new System.Windows.Application();
+            }
+        }
+
+        private static string SignPdf(string source, string place)
+        {
+            string target = TestData.NewTempFile(".pdf");
+            string status = new DeskTopSignerPDF().SignHashed(source, target, TestData.SignerCertificate(), "", "",
+                "Prueba", "Buenos Aires", place, "", "S/TSA", 0, 0, 0, 0, 0);
+            Assert.Equal("OK", status);
+            return target;
+        }
+
+        // { página, izquierda, abajo, derecha, arriba } de cada firma, tras verificarla
+        private static float[][] VerifiedSignatures(string pdf)
+        {
+            using (LgplPdfReader reader = new LgplPdfReader(pdf))
+            {
+                var fields = reader.AcroFields;
+                var names = fields.GetSignatureNames();
+                float[][] positions = new float[names.Count][];
+                for (int i = 0; i < names.Count; i++)
+                {
+                    Assert.True(fields.VerifySignature(names[i]).Verify());
+                    positions[i] = fields.GetFieldPositions(names[i]);
+                }
+                return positions;
+            }
+        }
+
+        [Fact]
+        public void SignHashed_SignsLastPageAtBottomRight()
+        {
+            float[][] signatures = VerifiedSignatures(SignPdf(TestData.File("sample.pdf"), "A4BR"));
+
+            Assert.Equal(new float[] { 2, 340, 5, 600, 150 }, Assert.Single(signatures));
+        }
+
+        [Fact]
+        public void SignHashed_A4BL_PlacesEachNewSignatureInTheNextSlot()
+        {
+            string once = SignPdf(TestData.File("sample.pdf"), "A4BL");
+            float[][] signatures = VerifiedSignatures(SignPdf(once, "A4BL"));
+
+            Assert.Equal(2, signatures.Length);
+            Assert.Equal(new float[] { 2, 5, 5, 105, 170 }, signatures[0]);
+            Assert.Equal(new float[] { 2, 110, 5, 210, 170 }, signatures[1]);
+        }
+
+        [Fact]
+        public void SignNow7_WritesDetachedPkcs7ThatVerifies()
+        {
+            string source = TestData.File("sample.pdf");
+            string target = TestData.NewTempFile(".p7s");
+            string msg;
+
+            Assert.True(new SignerDoc().SignNow7(TestData.SignerCertificate(), source, target, out msg));
+
+            SignedCms cms = new SignedCms(new ContentInfo(File.ReadAllBytes(source)), true);
+            cms.Decode(File.ReadAllBytes(target));
+            cms.CheckSignature(true);
+            Assert.Equal(TestData.SignerCertificate().Thumbprint, cms.SignerInfos[0].Certificate.Thumbprint);
+        }
+
+        [Fact]
+        public void SignNow7_WithoutPrivateKey_ReturnsFalseAndTheMessage()
+        {
+            X509Certificate2 publicOnly = new X509Certificate2(TestData.SignerCertificate().RawData);
+            string msg;
+
+            Assert.False(new SignerDoc().SignNow7(publicOnly, TestData.File("sample.pdf"), TestData.NewTempFile(".p7s"), out msg));
+            Assert.False(string.IsNullOrEmpty(msg));
+        }
+
+        [Fact]
+        public void SignNowXML_WritesEnvelopedSignatureThatVerifies()
+        {
+            string source = TestData.NewTempFile(".xml");
+            File.WriteAllText(source, "<factura><numero>1</numero><total>100.00</total></factura>");
+            string target = TestData.NewTempFile(".xml");
+            string msg;
+
+            Assert.True(new SignerDoc().SignNowXML(TestData.SignerCertificate(), source, target, out msg));
+
+            XmlDocument signed = new XmlDocument { PreserveWhitespace = true };
+            signed.Load(target);
+            SignedXml signedXml = new SignedXml(signed);
+            signedXml.LoadXml((XmlElement)signed.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]);
+            Assert.True(signedXml.CheckSignature());
+        }
+
+        [Fact]
+        public void Seek_Certificate_ByUser_FindsItOrSaysThereIsNone()
+        {
+            X509Certificate2 cert;
+            string status;
+            SeekerCert seeker = new SeekerCert();
+
+            seeker.Seek_Certificate(TestData.SignerUser, "", "User", false, out cert, out status);
+            Assert.Equal("OK", status);
+            Assert.Contains("SERIALNUMBER=CUIL " + TestData.SignerUser, cert.Subject);
+            Assert.True(cert.HasPrivateKey);
+
+            seeker.Seek_Certificate("99999999999", "", "User", false, out cert, out status);
+            Assert.Equal("No hay un certificado para ese usuario", status);
+            Assert.Null(cert);
+        }
+    }
+}
