@@ -33,7 +33,7 @@ CREATE TABLE secParam (
     idOrden int,
     Nombre varchar(100),
     Numerico numeric(18, 2),
-    Texto nvarchar(max),
+    Texto nvarchar(4000),
     Fecha datetime,
     Logico bit,
     PRIMARY KEY (idEmpresa, idParam, idOrden)
@@ -74,7 +74,7 @@ CREATE TABLE cynovo_HeadSendingMails (
     hsmSubject nvarchar(200),
     hsmFromName nvarchar(100),
     hsmSubTitle nvarchar(200),
-    hsmMessage nvarchar(max),
+    hsmMessage nvarchar(4000),
     hsmURLlogo varchar(255),
     hsmStatus char(1)
 );
