@@ -1,0 +1,71 @@
+using System;
+using System.Data;
+using System.Linq;
+using System.Data.SqlClient;
+using IndiSetClass.activityLog;
+using Xunit;
+
+namespace Security.Tests
+{
+    public class IndiSetClassTests
+    {
+        private static DataSet Select(cmDB_app cmd, string sql, string name, object value)
+        {
+            return cmd.dba_DataSet_Param(TestData.ConnStr, sql, 1, new[] { name }, new[] { value });
+        }
+
+        [Fact]
+        public void Insert_Element_WritesAuditRowInColumnOrder()
+        {
+            string subject = Guid.NewGuid().ToString("N").Substring(0, 25);
+            object[] row = { "1", "20261211 9:05", "SIGN_PDF", "A", "admin", subject, "20311211", "CN=Test CA", "contrato.pdf" };
+
+            new cmInsertElement_app().Insert_Element(TestData.ConnStr, row, "cynovo_TrustAudit", 9);
+
+            cmDB_app cmd = new cmDB_app();
+            DataSet ds = Select(cmd, "SELECT * FROM cynovo_TrustAudit WHERE taSubject = @taSubject", "@taSubject", subject);
+            Assert.Equal(1, cmd.Cant);
+            object[] read = ds.Tables[0].Rows[0].ItemArray;
+            Assert.Equal(new object[] { 1L, new DateTime(2026, 12, 11, 9, 5, 0), "SIGN_PDF", "A", "admin", subject, new DateTime(2031, 12, 11), "CN=Test CA", "contrato.pdf" }, read);
+        }
+
+        [Fact]
+        public void strInsert_ListsTheTableColumnsInDeclaredOrder()
+        {
+            string sql = new cmStrInsert_app().strInsert(TestData.ConnStr, "secUsrMail");
+
+            Assert.Equal("INSERT INTO [secUsrMail] (idUser, Correo) VALUES (@idUser, @Correo)", sql);
+        }
+
+        [Fact]
+        public void Insert_ActivityLog_WritesARow()
+        {
+            string document = Guid.NewGuid().ToString("N") + ".pdf";
+
+            new cmActivityLog().Insert_ActivityLog(TestData.ConnStr, "1", "0", new DateTime(2026, 12, 11, 10, 30, 0), "PKI_User", "CYNOVO PKI SIGN PDF", document, "CynoVo PKI. Firma de Archivo PDF");
+
+            DataSet ds = Select(new cmDB_app(), "SELECT logDate, logUser, logFunctionCode FROM cynovo_ActivityLog WHERE logDocumentName = @doc", "@doc", document);
+            Assert.Equal(new object[] { new DateTime(2026, 12, 11, 10, 30, 0), "PKI_User", "CYNOVO PKI SIGN PDF" }, Assert.Single(ds.Tables[0].Rows.Cast<DataRow>()).ItemArray);
+        }
+
+        [Fact]
+        public void dba_Escalar_Param_ReturnsTheParameterText()
+        {
+            cmDB_app cmd = new cmDB_app();
+            cmd.dba_NonQuery_Param(TestData.ConnStr, "DELETE secParam WHERE idParam = 801 AND idEmpresa = @idEmpresa", 1, new[] { "@idEmpresa" }, new object[] { "7" });
+            cmd.dba_NonQuery_Param(TestData.ConnStr, "INSERT INTO secParam (idEmpresa, idParam, idOrden, Nombre, Numerico, Texto, Fecha, Logico) VALUES (@idEmpresa, 801, 11, 'Asunto del aviso', 0, @Texto, null, null)",
+                2, new[] { "@idEmpresa", "@Texto" }, new object[] { "7", "Documentos pendientes de firma" });
+
+            object texto = cmd.dba_Escalar_Param(TestData.ConnStr, "SELECT Texto FROM secParam WHERE idParam = @idParam AND idOrden = @idOrden AND idEmpresa = @idEmpresa",
+                3, new[] { "@idParam", "@idOrden", "@idEmpresa" }, new object[] { 801, 11, "7" });
+
+            Assert.Equal("Documentos pendientes de firma", (string)texto);
+        }
+
+        [Fact]
+        public void dba_NonQuery_Param_OnMissingTable_RaisesSqlException()
+        {
+            Assert.Throws<SqlException>(() => new cmDB_app().dba_NonQuery_Param(TestData.ConnStr, "DELETE secNoExiste WHERE idParam = @idParam", 1, new[] { "@idParam" }, new object[] { 1 }));
+        }
+    }
+}
