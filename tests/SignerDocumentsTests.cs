@@ -6,6 +6,8 @@ using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
+using IndiSetClass.activityLog;
+using Org.BouncyCastle.Tsp;
 using SignerDocuments;
 using Xunit;
 using LgplPdfReader = lgpl::iTextSharp.text.pdf.PdfReader;
@@ -65,6 +67,57 @@ namespace Security.Tests
             Assert.Equal(2, signatures.Length);
             Assert.Equal(new float[] { 2, 5, 5, 105, 170 }, signatures[0]);
             Assert.Equal(new float[] { 2, 110, 5, 210, 170 }, signatures[1]);
+        }
+
+        // La URL de la TSA que SignHashed lee de secParam (2002, 1), en la base de acpConnStr; null: sin fila
+        private static void SetTsaParameter(string url)
+        {
+            System.Windows.Application.Current.Properties["acpConnStr"] = TestData.ConnStr;
+            cmDB_app cmd = new cmDB_app();
+            cmd.dba_NonQuery_Param(TestData.ConnStr, "DELETE secParam WHERE idParam = 2002", 0, null, null);
+            if (url != null)
+            {
+                cmd.dba_NonQuery_Param(TestData.ConnStr, "INSERT secParam (idEmpresa, idParam, idOrden, Nombre, Numerico, Texto, Fecha, Logico) VALUES (1, 2002, 1, 'URL de la TSA', 0, @Texto, null, null)",
+                    1, new[] { "@Texto" }, new object[] { url });
+            }
+        }
+
+        private static TimeStampToken VerifiedTimestamp(string pdf)
+        {
+            using (LgplPdfReader reader = new LgplPdfReader(pdf))
+            {
+                var pkcs7 = reader.AcroFields.VerifySignature(Assert.Single(reader.AcroFields.GetSignatureNames()));
+                Assert.True(pkcs7.Verify());
+                Assert.True(pkcs7.TimeStampToken == null || pkcs7.VerifyTimestampImprint());
+                return pkcs7.TimeStampToken;
+            }
+        }
+
+        [Fact]
+        public void SignHashed_WithTsaParameter_EmbedsTheTsaTimestamp()
+        {
+            SetTsaParameter(TestData.TsaUrl);
+            try
+            {
+                TimeStampToken token = VerifiedTimestamp(SignPdf(TestData.File("sample.pdf"), "A4BR"));
+
+                Assert.NotNull(token);
+                Org.BouncyCastle.X509.X509Certificate tsa = Assert.Single(token.GetCertificates().EnumerateMatches(token.SignerID));
+                Assert.Equal("CN=CynoVo TSA stand-in,C=AR", tsa.SubjectDN.ToString());
+                token.Validate(tsa);
+            }
+            finally
+            {
+                SetTsaParameter(null);
+            }
+        }
+
+        [Fact]
+        public void SignHashed_WithoutTsaParameter_SignsWithoutTimestamp()
+        {
+            SetTsaParameter(null);
+
+            Assert.Null(VerifiedTimestamp(SignPdf(TestData.File("sample.pdf"), "A4BR")));
         }
 
         [Fact]
