@@ -9,7 +9,7 @@ CREATE TABLE cynovo_TrustAudit (
     taAppCode varchar(10),
     taStatus char(1),
     taUserName varchar(50),
-    taSubject varchar(25),
+    taSubject varchar(50),
     taMaxDate datetime,
     taExtendedKeyUsage varchar(50),
     taDocument varchar(50)
