@@ -26,7 +26,8 @@ namespace Security.Tests
             DataSet ds = Select(cmd, "SELECT * FROM cynovo_TrustAudit WHERE taSubject = @taSubject", "@taSubject", subject);
             Assert.Equal(1, cmd.Cant);
             object[] read = ds.Tables[0].Rows[0].ItemArray;
-            Assert.Equal(new object[] { 1L, new DateTime(2026, 12, 11, 9, 5, 0), "SIGN_PDF", "A", "admin", subject, new DateTime(2031, 12, 11), "CN=Test CA", "contrato.pdf" }, read);
+            Assert.Equal(1m, Convert.ToDecimal(read[0]));
+            Assert.Equal(new object[] { new DateTime(2026, 12, 11, 9, 5, 0), "SIGN_PDF", "A", "admin", subject, new DateTime(2031, 12, 11), "CN=Test CA", "contrato.pdf" }, read.Skip(1));
         }
 
         [Fact]

@@ -77,10 +77,6 @@ namespace SqlServerStandIn
 
         public static DateTime ToDateTime(object value)
         {
-            if (value is DateTime)
-            {
-                return (DateTime)value;
-            }
             string[] formats = { "yyyy-MM-dd HH:mm:ss.fff", "yyyyMMdd", "yyyyMMdd H:m", "yyyyMMdd H:m:s", "yyyy-MM-dd", "yyyy-MM-dd H:m", "yyyy-MM-dd H:m:s", "yyyy-MM-ddTH:m:s", "yyyy-MM-ddTH:m:s.FFF" };
             DateTime result;
             if (!DateTime.TryParseExact(value.ToString().Trim(), formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out result))

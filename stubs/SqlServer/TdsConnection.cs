@@ -86,21 +86,20 @@ namespace SqlServerStandIn
             return true;
         }
 
+        // Respuesta en paquetes de hasta 4096 bytes; el último lleva EOM
         private void Send(byte[] payload)
         {
-            const int max = 4096 - 8;
-            for (int offset = 0, packet = 1; offset < payload.Length || offset == 0; offset += max, packet++)
+            int offset = 0;
+            byte packet = 1;
+            do
             {
-                int length = Math.Min(max, payload.Length - offset);
-                bool last = offset + length >= payload.Length;
-                byte[] header = { 0x04, (byte)(last ? 0x01 : 0x00), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, (byte)packet, 0 };
+                int length = Math.Min(4096 - 8, payload.Length - offset);
+                byte status = (byte)(offset + length == payload.Length ? 0x01 : 0x00);
+                byte[] header = { 0x04, status, (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, packet++, 0 };
                 stream.Write(header, 0, 8);
                 stream.Write(payload, offset, length);
-                if (last)
-                {
-                    break;
-                }
-            }
+                offset += length;
+            } while (offset < payload.Length);
             stream.Flush();
         }
 
@@ -149,28 +148,54 @@ namespace SqlServerStandIn
         private byte[] Rpc(byte[] message)
         {
             TokenReader r = new TokenReader(message, AllHeadersLength(message));
-            if (r.UShort() == 0xFFFF)
-            {
-                r.UShort();
-            }
-            r.UShort();
             string statement = null;
             Dictionary<string, object> parameters = new Dictionary<string, object>();
-            for (int index = 0; !r.End; index++)
+            try
             {
-                string name = r.BVarChar();
-                byte status = r.Byte();
-                object value = r.Value();
-                if (index == 0)
+                if (r.UShort() == 0xFFFF)
                 {
-                    statement = (string)value;
+                    r.UShort();
                 }
-                else if (index > 1 && (status & 0x02) == 0)
+                r.UShort();
+                for (int index = 0; !r.End; index++)
                 {
-                    parameters[name] = value;
+                    string name = r.BVarChar();
+                    byte status = r.Byte();
+                    object value = r.Value();
+                    if (index == 0)
+                    {
+                        statement = (string)value;
+                    }
+                    else if (index > 1 && (status & 0x02) == 0)
+                    {
+                        parameters[name] = value;
+                    }
                 }
             }
+            catch (NotSupportedException ex)
+            {
+                return Error(ex.Message);
+            }
             return Execute(statement, parameters);
+        }
+
+        // ERROR (clase 16: SqlClient lanza SqlException) y DONE con el bit de error
+        private static byte[] Error(string text)
+        {
+            TokenWriter w = new TokenWriter();
+            string server = "127.0.0.1";
+            w.Byte(0xAA);
+            w.UShort((ushort)(4 + 1 + 1 + 2 + text.Length * 2 + 1 + server.Length * 2 + 1 + 4));
+            w.Int(50000);
+            w.Byte(1);
+            w.Byte(16);
+            w.UShort((ushort)text.Length);
+            w.Bytes(Encoding.Unicode.GetBytes(text));
+            w.BVarChar(server);
+            w.BVarChar("");
+            w.Int(1);
+            w.Bytes(Done(0x02, 0, 0));
+            return w.ToArray();
         }
 
         private byte[] Execute(string sql, Dictionary<string, object> parameters)
@@ -183,20 +208,7 @@ namespace SqlServerStandIn
             }
             catch (Exception ex)
             {
-                string text = ex.Message;
-                string server = "127.0.0.1";
-                w.Byte(0xAA);
-                w.UShort((ushort)(4 + 1 + 1 + 2 + text.Length * 2 + 1 + server.Length * 2 + 1 + 4));
-                w.Int(50000);
-                w.Byte(1);
-                w.Byte(16);
-                w.UShort((ushort)text.Length);
-                w.Bytes(Encoding.Unicode.GetBytes(text));
-                w.BVarChar(server);
-                w.BVarChar("");
-                w.Int(1);
-                w.Bytes(Done(0x02, 0, 0));
-                return w.ToArray();
+                return Error(ex.Message);
             }
             for (int i = 0; i < results.Count; i++)
             {
