@@ -24,11 +24,11 @@ namespace Security.Tests
             }
         }
 
-        private static string SignPdf(string source, string place)
+        private static string SignPdf(string source, string place, int page = 0, int position = 0)
         {
             string target = TestData.NewTempFile(".pdf");
             string status = new DeskTopSignerPDF().SignHashed(source, target, TestData.SignerCertificate(), "", "",
-                "Prueba", "Buenos Aires", place, "", "S/TSA", 0, 0, 0, 0, 0);
+                "Prueba", "Buenos Aires", place, "", "S/TSA", page, position, position, position, position);
             Assert.Equal("OK", status);
             return target;
         }
@@ -56,6 +56,16 @@ namespace Security.Tests
             float[][] signatures = VerifiedSignatures(SignPdf(TestData.File("sample.pdf"), "A4BR"));
 
             Assert.Equal(new float[] { 2, 340, 5, 600, 150 }, Assert.Single(signatures));
+        }
+
+        [Theory]
+        [InlineData("A4TL", 1, 0, 1, 50, 750, 300, 900)]
+        [InlineData("A4BL", 0, 1, 2, 40, 5, 300, 150)]   // Page_SigningPDF, inferior izquierda: posición 1, 1, 1, 1
+        public void SignHashed_PlacesTheSignatureWhereAsked(string place, int page, int position, float signedPage, float left, float bottom, float right, float top)
+        {
+            float[][] signatures = VerifiedSignatures(SignPdf(TestData.File("sample.pdf"), place, page, position));
+
+            Assert.Equal(new[] { signedPage, left, bottom, right, top }, Assert.Single(signatures));
         }
 
         [Fact]
