@@ -16,6 +16,18 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ValidatePass_AcceptsHashWhosePlusSignsCameBackAsSpaces()
+        {
+            string hash;
+            do
+            {
+                hash = PasswordUtil.GetHash("123456789");
+            } while (!hash.Contains("+"));
+
+            Assert.True(PasswordUtil.ValidatePass("123456789", hash.Replace("+", " ")));
+        }
+
+        [Fact]
         public void ValidatePass_RefusesHashShorterThanSha512()
         {
             string shortHash = Convert.ToBase64String(new byte[63]);

@@ -95,7 +95,7 @@ namespace LogicaDeNegocio
             string expectedHashString = GetHash(pass, saltBytes);
 
             //comparamos hash
-            return (hash == expectedHashString);
+            return (hashWithoutSpaces == expectedHashString);
 
         }
     }
