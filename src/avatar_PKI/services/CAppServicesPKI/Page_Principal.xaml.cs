@@ -6,7 +6,7 @@ using System.Windows.Media.Imaging;
 namespace appServicesPKI
 {
     /// <summary>
-    /// Menú del módulo: cada botón lleva a su página (Tag), y cada página vuelve aquí
+    /// Menú del programa: cada botón lleva a su página del módulo (Tag, /appServicesPKI;component/…), y cada página vuelve aquí
     /// </summary>
     public partial class Page_Principal : Page
     {
