@@ -49,18 +49,41 @@ namespace Security.Tests
             Assert.Equal(new object[] { new DateTime(2026, 12, 11, 10, 30, 0), "PKI_User", "CYNOVO PKI SIGN PDF" }, Assert.Single(ds.Tables[0].Rows.Cast<DataRow>()).ItemArray);
         }
 
+        // cynovo.sql trae los textos del aviso (801/11-14) de la empresa 1, que Page_SendMailAgain lee uno a uno
         [Fact]
-        public void dba_Escalar_Param_ReturnsTheParameterText()
+        public void dba_Escalar_Param_ReadsTheSignNoticeTextsTheSchemaShips()
         {
             cmDB_app cmd = new cmDB_app();
-            cmd.dba_NonQuery_Param(TestData.ConnStr, "DELETE secParam WHERE idParam = 801 AND idEmpresa = @idEmpresa", 1, new[] { "@idEmpresa" }, new object[] { "7" });
-            cmd.dba_NonQuery_Param(TestData.ConnStr, "INSERT INTO secParam (idEmpresa, idParam, idOrden, Nombre, Numerico, Texto, Fecha, Logico) VALUES (@idEmpresa, 801, 11, 'Asunto del aviso', 0, @Texto, null, null)",
-                2, new[] { "@idEmpresa", "@Texto" }, new object[] { "7", "Documentos pendientes de firma" });
+            string[] textos = new[] { 11, 12, 13, 14 }.Select(orden => (string)cmd.dba_Escalar_Param(TestData.ConnStr,
+                "SELECT Texto FROM secParam WHERE idParam = @idParam AND idOrden = @idOrden AND idEmpresa = @idEmpresa",
+                3, new[] { "@idParam", "@idOrden", "@idEmpresa" }, new object[] { 801, orden, "1" })).ToArray();
 
-            object texto = cmd.dba_Escalar_Param(TestData.ConnStr, "SELECT Texto FROM secParam WHERE idParam = @idParam AND idOrden = @idOrden AND idEmpresa = @idEmpresa",
-                3, new[] { "@idParam", "@idOrden", "@idEmpresa" }, new object[] { 801, 11, "7" });
+            Assert.All(textos, texto => Assert.False(string.IsNullOrEmpty(texto)));
+            Assert.Contains("XXXXXXXX", textos[3]);
+        }
 
-            Assert.Equal("Documentos pendientes de firma", (string)texto);
+        // Un usuario web como lo dan de alta Page_CreateUserToWeb y Page_pkiUpDateDB (empresa del combo, área 9999)
+        // se lee con nombre, área y correo en el join de Page_CreateByTrusted y Page_MassiveByTrusted
+        [Fact]
+        public void WebUser_HasTheCompanyAndAreaTheSchemaShips()
+        {
+            cmDB_app cmd = new cmDB_app();
+            DataSet empresas = Select(cmd, "SELECT idEmpresa, Nombre FROM secEmpresa WHERE idEmpresa = @idEmpresa", "@idEmpresa", "1");
+            object empresa = Assert.Single(empresas.Tables[0].Rows.Cast<DataRow>())["idEmpresa"];
+
+            string user = Guid.NewGuid().ToString("N").Substring(0, 20);
+            cmd.dba_NonQuery_Param(TestData.ConnStr, "INSERT INTO secUsuarios (idUser, Apellido, Nombre, idEmpresa, idArea, TipoUsuario, TipoDocumento) " +
+                "VALUES (@idUser, @Apellido, @Nombre, @idEmpresa, @idArea, @TipoUsuario, @TipoDocumento)", 7,
+                new[] { "@idUser", "@Apellido", "@Nombre", "@idEmpresa", "@idArea", "@TipoUsuario", "@TipoDocumento" },
+                new object[] { user, "Pérez", "Ana", empresa, 9999, "W", "CUIL" });
+            cmd.dba_NonQuery_Param(TestData.ConnStr, "INSERT INTO secUsrMail (idUser, Correo) VALUES (@idUser, @Correo)", 2,
+                new[] { "@idUser", "@Correo" }, new object[] { user, "ana.perez@example.com" });
+
+            DataSet ds = Select(cmd, "SELECT Correo, { fn CONCAT( {fn CONCAT(Apellido, ' ') }, Nombre) } as UserName, arNombre FROM secUsuarios A JOIN secUsrMail B "
+                + "ON B.idUser = A.idUser JOIN secAreas C ON C.arCodArea = A.idArea WHERE A.idUser = @idUser", "@idUser", user);
+            DataRow row = Assert.Single(ds.Tables[0].Rows.Cast<DataRow>());
+            Assert.Equal("Pérez Ana", row["UserName"]);
+            Assert.False(string.IsNullOrEmpty(row["arNombre"].ToString()));
         }
 
         [Fact]

@@ -84,3 +84,15 @@ CREATE TABLE cynovo_ItemSendingMails (
     ismName nvarchar(200),
     ismMail varchar(100)
 );
+
+-- Filas iniciales para la empresa del programa (acpCompanyCode = 1): la empresa de Page_CreateUserToWeb, el área de
+-- los usuarios web (9999) y los textos del aviso por correo de Page_SendMailAgain (14: XXXXXXXX es la clave nueva)
+INSERT INTO secEmpresa (idEmpresa, Nombre) VALUES (1, 'CynoVo');
+
+INSERT INTO secAreas (arCodArea, arNombre) VALUES (9999, 'Usuarios web');
+
+INSERT INTO secParam (idEmpresa, idParam, idOrden, Nombre, Texto) VALUES
+    (1, 801, 11, 'Aviso: asunto', 'CynoVo PKI: documentos para firmar'),
+    (1, 801, 12, 'Aviso: remitente', 'CynoVo PKI'),
+    (1, 801, 13, 'Aviso: subtítulo', 'Aviso para firma de documentos'),
+    (1, 801, 14, 'Aviso: mensaje', 'Tiene documentos para firmar. Su clave de ingreso es XXXXXXXX');
