@@ -154,11 +154,7 @@ namespace appServicesPKI
                 caEmail = dsUser.Tables[0].Rows[0]["Correo"].ToString();
             }
 
-            string caSubject = " \"CN=" + Page_CreateByTrusted.CmdSafe(caSurname) + ", SERIALNUMBER=CUIL " + Page_CreateByTrusted.CmdSafe(pUser) + ", OU=" + Page_CreateByTrusted.CmdSafe(caOu) + ", E=" + Page_CreateByTrusted.CmdSafe(caEmail) + ", C=AR\" ";
-            string caInstalling = "-pe -ss my -sr " + Page_CreateByTrusted.CmdSafe(this.pStore) + " -sky exchange -m 24 -in";
-            string pACrep = " \"" + Page_CreateByTrusted.CmdSafe(this.pAC) + "\" ";
-            string caSigning = "-is root -ir " + Page_CreateByTrusted.CmdSafe(this.pStore) + " -a sha256 -eku 1.3.6.1.5.5.7.3.4,1.3.6.1.5.5.7.3.8,1.3.6.1.4.1.311.10.3.12 ";
-            string makeCERT = "C:\\MQ_CynoVo\\makecert.exe " + "-n " + caSubject + caInstalling + pACrep + caSigning + " > " + CERT_LOG;
+            string makeCERT = Page_CreateByTrusted.MakeCertCommand(pUser, caSurname, caOu, caEmail, this.pStore, this.pAC);
 
             ProcessStartInfo makeCert = new ProcessStartInfo("cmd.exe", "/c " + makeCERT);
             makeCert.WindowStyle = ProcessWindowStyle.Hidden;

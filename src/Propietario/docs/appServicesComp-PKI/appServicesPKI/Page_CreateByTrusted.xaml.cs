@@ -228,7 +228,7 @@ namespace appServicesPKI {
             }
         }
 
-        internal static string CmdSafe(string value)
+        private static string CmdSafe(string value)
         {
             if (value == null)
             {
@@ -243,6 +243,21 @@ namespace appServicesPKI {
                 }
             }
             return sb.ToString();
+        }
+
+        // Línea de makecert.exe del certificado personal del usuario, firmado por la Autoridad Certificante pAuto
+        internal static string MakeCertCommand(string caName90, string caSurname90, string caOu90, string caEmail90, string pStore, string pAuto)
+        {
+            string caCountry90 = "AR";
+            string caSubject90 = " \"CN=" + CmdSafe(caSurname90) + ", SERIALNUMBER=CUIL " + CmdSafe(caName90) + ", OU=" + CmdSafe(caOu90) + ", E=" + CmdSafe(caEmail90) + ", C=" + caCountry90 + "\" ";
+            string caInstalling90 = "-pe -ss my -sr " + CmdSafe(pStore) + " -sky exchange -m 24 -in";
+            string pACrep = "";
+
+            pACrep = " \"" + CmdSafe(pAuto) + "\" ";
+            string caSigning90 = "-is root -ir " + CmdSafe(pStore) + " -a sha256 -eku 1.3.6.1.5.5.7.3.4,1.3.6.1.5.5.7.3.8,1.3.6.1.4.1.311.10.3.12 ";
+
+            string caParams90 = "-n " + caSubject90 + caInstalling90 + pACrep + caSigning90 + " > c:\\MQ_CynoVo\\CreateCert.log";
+            return "C:\\MQ_CynoVo\\makecert.exe " + caParams90;
         }
 
         private void ProcessCreateTrust()
@@ -279,16 +294,7 @@ namespace appServicesPKI {
             string caSurname90 = tbNomApe.Text;
             string caOu90 = tbSector.Text;
             string caEmail90 = tbEmail.Text;
-            string caCountry90 = "AR";
-            string caSubject90 = " \"CN=" + CmdSafe(caSurname90) + ", SERIALNUMBER=CUIL " + CmdSafe(caName90) + ", OU=" + CmdSafe(caOu90) + ", E=" + CmdSafe(caEmail90) + ", C=" + caCountry90 + "\" ";
-            string caInstalling90 = "-pe -ss my -sr " + CmdSafe(this.pStore) + " -sky exchange -m 24 -in";
-            string pACrep = "";
-
-            pACrep = " \"" + CmdSafe(pAuto) + "\" ";
-            string caSigning90 = "-is root -ir " + CmdSafe(this.pStore) + " -a sha256 -eku 1.3.6.1.5.5.7.3.4,1.3.6.1.5.5.7.3.8,1.3.6.1.4.1.311.10.3.12 ";
-
-            string caParams90 = "-n " + caSubject90 + caInstalling90 + pACrep + caSigning90 + " > c:\\MQ_CynoVo\\CreateCert.log";
-            string makeCERT90 = "C:\\MQ_CynoVo\\makecert.exe " + caParams90;
+            string makeCERT90 = MakeCertCommand(caName90, caSurname90, caOu90, caEmail90, this.pStore, pAuto);
 
             makeCert = new ProcessStartInfo("cmd.exe", "/c " + makeCERT90);
             // hide console window
