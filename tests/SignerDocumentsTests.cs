@@ -1,13 +1,19 @@
 extern alias lgpl;
 
+using System;
 using System.IO;
+using System.Net;
+using System.Threading.Tasks;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
 using IndiSetClass.activityLog;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.Tsp;
+using Org.BouncyCastle.X509;
 using SignerDocuments;
 using Xunit;
 using LgplPdfReader = lgpl::iTextSharp.text.pdf.PdfReader;
@@ -123,6 +129,25 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void SignHashed_WhenTheTsaCannotBeReached_ReportsTheErrorAndReleasesTheTarget()
+        {
+            SetTsaParameter("http://127.0.0.1:" + TestData.FreePort() + "/");
+            try
+            {
+                string target = TestData.NewTempFile(".pdf");
+                string status = new DeskTopSignerPDF().SignHashed(TestData.File("sample.pdf"), target, TestData.SignerCertificate(), "", "",
+                    "Prueba", "Buenos Aires", "A4BR", "", "S/TSA", 0, 0, 0, 0, 0);
+
+                Assert.StartsWith("ERROR.", status);
+                new FileStream(target, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+            }
+            finally
+            {
+                SetTsaParameter(null);
+            }
+        }
+
+        [Fact]
         public void SignHashed_WithoutTsaParameter_SignsWithoutTimestamp()
         {
             SetTsaParameter(null);
@@ -187,6 +212,80 @@ namespace Security.Tests
             seeker.Seek_Certificate("99999999999", "", "User", false, out cert, out status);
             Assert.Equal("No hay un certificado para ese usuario", status);
             Assert.Null(cert);
+
+            // Un usuario cuyo número está dentro del de otro no toma el certificado de ése
+            seeker.Seek_Certificate(TestData.SignerUser.Substring(1), "", "User", false, out cert, out status);
+            Assert.Equal("No hay un certificado para ese usuario", status);
+        }
+
+        [Fact]
+        public void Seek_Certificate_ByUser_SkipsAnExpiredCertificate()
+        {
+            AsymmetricCipherKeyPair keys;
+            Org.BouncyCastle.X509.X509Certificate expired = TestData.NewCertificate("27000000001", DateTime.UtcNow.AddYears(-3), DateTime.UtcNow.AddYears(-1), null, out keys);
+
+            TestData.InStore(expired, () =>
+            {
+                X509Certificate2 cert;
+                string status;
+                new SeekerCert().Seek_Certificate("27000000001", "", "User", false, out cert, out status);
+                Assert.Equal("No hay un certificado para ese usuario", status);
+            });
+        }
+
+        // Busca con revocación un certificado del usuario (guardado sin clave privada) cuya CRL, firmada por su emisor
+        // (él mismo), sirve un servidor local; lo revoca o no
+        private static string SeekWithServedCrl(string user, bool revoked)
+        {
+            string url = "http://127.0.0.1:" + TestData.FreePort() + "/";
+            AsymmetricCipherKeyPair keys;
+            Org.BouncyCastle.X509.X509Certificate cert = TestData.NewCertificate(user, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddYears(1), url + "cynovo.crl", out keys);
+            X509V2CrlGenerator crlGenerator = new X509V2CrlGenerator();
+            crlGenerator.SetIssuerDN(cert.SubjectDN);
+            crlGenerator.SetThisUpdate(DateTime.UtcNow.AddMinutes(-1));
+            crlGenerator.SetNextUpdate(DateTime.UtcNow.AddDays(1));
+            if (revoked)
+            {
+                crlGenerator.AddCrlEntry(cert.SerialNumber, DateTime.UtcNow.AddMinutes(-1), 0);
+            }
+            byte[] crl = crlGenerator.Generate(new Asn1SignatureFactory("SHA256WithRSA", keys.Private)).GetEncoded();
+
+            HttpListener server = new HttpListener();
+            server.Prefixes.Add(url);
+            server.Start();
+            Task.Run(() =>
+            {
+                HttpListenerContext context = server.GetContext();
+                context.Response.OutputStream.Write(crl, 0, crl.Length);
+                context.Response.Close();
+            });
+            string status = null;
+            try
+            {
+                TestData.InStore(cert, () =>
+                {
+                    X509Certificate2 found;
+                    new SeekerCert().Seek_Certificate(user, "", "User", true, out found, out status);
+                });
+            }
+            finally
+            {
+                server.Close();
+            }
+            return status;
+        }
+
+        [Fact]
+        public void Seek_Certificate_WithRevocationCheck_RejectsWhatTheCrlRevokesOrWhatCannotBeChecked()
+        {
+            Assert.Equal("Certificado sin clave privada", SeekWithServedCrl("27000000002", false));
+            Assert.Equal("Certificado revocado", SeekWithServedCrl("27000000003", true));
+
+            // Sin punto de distribución de CRL (el certificado de prueba) no hay cómo comprobarlo
+            X509Certificate2 cert;
+            string status;
+            new SeekerCert().Seek_Certificate(TestData.SignerUser, "", "User", true, out cert, out status);
+            Assert.Equal("Certificado revocado", status);
         }
     }
 }

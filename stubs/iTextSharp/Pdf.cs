@@ -29,6 +29,11 @@ namespace iTextSharp.text.pdf
         {
             get { return new AcroFields(Inner.AcroFields); }
         }
+
+        public void Close()
+        {
+            Inner.Close();
+        }
     }
 
     public class AcroFields

@@ -102,6 +102,7 @@ namespace SignerDocuments
                 try
                 {
                     RazonrazonSocial = "\nPersona Física: " + tSubject[0].ToUpper();
+                    refInfo = RazonrazonSocial;
                     Cargo = "\nCargo: " + tSubject[2].ToUpper();
                     refInfo = RazonrazonSocial + Cargo;
                 }
@@ -170,7 +171,7 @@ namespace SignerDocuments
             }
             catch (Exception ex)
             {
-                Signature = new X509Certificate2Signature(CertSelected, "SHA-1");
+                Signature = new X509Certificate2Signature(CertSelected, "SHA-256");
             }
 
             X509CertificateParser cp = new X509CertificateParser();
@@ -215,6 +216,11 @@ namespace SignerDocuments
             catch (Exception ex)
             {
                 wStatus = "ERROR. " + ex.Message;
+            }
+            finally
+            {
+                fout.Close();
+                reader.Close();
             }
 
             return wStatus;

@@ -102,7 +102,7 @@ namespace SignerDocuments
                     string[] xy = Data_Table[k, 0].Split(',');
                     for (int i = 0; i < xy.Length; i++)
                     {
-                        if (xy[i].Contains("SERIALNUMBER") && xy[i].Contains(pUser.Trim()))
+                        if (xy[i].Contains("SERIALNUMBER") && (xy[i].Trim() == "SERIALNUMBER=" + pUser.Trim() || xy[i].Trim().EndsWith(" " + pUser.Trim())))
                         {
                             CertificateFound = true;
                             kFoundOne = k;
@@ -150,9 +150,9 @@ namespace SignerDocuments
                         X509Certificate2Enumerator eee = enumerator_All.GetEnumerator();
                         eee.MoveNext();
                         certSelected = eee.Current;
-                        new X509CertificateParser().ReadCertificate(certSelected.GetRawCertData());
+                        bool revocado = RevokeAnalize(new X509CertificateParser().ReadCertificate(certSelected.GetRawCertData()));
 
-                        if (!seekRevoke)
+                        if (!revocado | !seekRevoke)
                         {
                             if (certSelected.HasPrivateKey)
                             {
@@ -184,7 +184,7 @@ namespace SignerDocuments
             {
                 store.Open(OpenFlags.ReadOnly);
                 collection = (store.Certificates);
-                var enumerator_ALL = collection.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
+                collection = collection.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
                 Data_Table = new string[collection.Count, 1];
                 X509Certificate2Enumerator enumerator_ = collection.GetEnumerator();
                 while (enumerator_.MoveNext())
@@ -198,7 +198,7 @@ namespace SignerDocuments
                     string[] xy = Data_Table[kAF, 0].Split(',');
                     for (int i = 0; i < xy.Length; i++)
                     {
-                        if (xy[i].Contains("SERIALNUMBER") && xy[i].Contains(pUser.Trim()))
+                        if (xy[i].Contains("SERIALNUMBER") && (xy[i].Trim() == "SERIALNUMBER=" + pUser.Trim() || xy[i].Trim().EndsWith(" " + pUser.Trim())))
                         {
                             CertificateFound = true;
                             kFound = kAF;
@@ -234,6 +234,7 @@ namespace SignerDocuments
                     pStatus = "No hay un certificado para ese usuario";
                 }
             }
+            store.Close();
         }
         
         //REVOCAR/REVOKE  -------- 
@@ -250,13 +251,26 @@ namespace SignerDocuments
                 int last = url.IndexOf(".crl") - start + 4;
                 url = url.Substring(start, last);
 
-                WebClient webClient = new WebClient();
-                byte[] data = webClient.DownloadData(url);
+                byte[] data;
+                using (WebClient webClient = new WebClient())
+                {
+                    data = webClient.DownloadData(url);
+                }
                 var crl = new X509CrlParser().ReadCrl(data);
+
+                // La CRL vale si la firmó el emisor del certificado (el mismo, si es autofirmado)
+                X509Chain chain = new X509Chain();
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                chain.Build(new X509Certificate2(certi.GetEncoded()));
+                X509Certificate2 issuer = chain.ChainElements[chain.ChainElements.Count > 1 ? 1 : 0].Certificate;
+                crl.Verify(DotNetUtilities.FromX509Certificate(issuer).GetPublicKey());
+
                 revocado = crl.IsRevoked(certi);
             }
             catch (Exception ex)
             {
+                // Sin CRL que leer y verificar no se puede dar el certificado por vigente
+                revocado = true;
             }
             return revocado;
         }

@@ -21,6 +21,7 @@ namespace SignerDocuments
                 BinaryReader binaryReader = new BinaryReader(new FileStream(filePathTextBox, FileMode.Open, FileAccess.Read));
                 long num1 = new FileInfo(filePathTextBox).Length;
                 byte[] numArray = binaryReader.ReadBytes((int)num1);
+                binaryReader.Close();
                 ContentInfo contentInfo = new ContentInfo(numArray);
                 SignedCms signedCm = new SignedCms(contentInfo, true);
                 CmsSigner issuerAndSerialNumber = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, certSelected);
