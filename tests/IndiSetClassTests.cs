@@ -30,6 +30,17 @@ namespace Security.Tests
             Assert.Equal(new object[] { new DateTime(2026, 12, 11, 9, 5, 0), "SIGN_PDF", "A", "admin", subject, new DateTime(2031, 12, 11), "CN=Test CA", "contrato.pdf" }, read.Skip(1));
         }
 
+        // Una fila que la base rechaza (fecha del 13.er mes) y una base que no responde: el error llega a quien inserta
+        [Fact]
+        public void Insert_Element_And_Insert_ActivityLog_WhenTheInsertFails_RaiseTheError()
+        {
+            object[] row = { "1", "20261311 9:05", "SIGN_PDF", "A", "admin", "fecha errónea", "20311211", "CN=Test CA", "contrato.pdf" };
+            Assert.Throws<SqlException>(() => new cmInsertElement_app().Insert_Element(TestData.ConnStr, row, "cynovo_TrustAudit", 9));
+
+            string closed = "Data Source=127.0.0.1," + TestData.FreePort() + ";Initial Catalog=cynovo;User ID=cynovo;Password=cynovo;Connect Timeout=3";
+            Assert.Throws<SqlException>(() => new cmActivityLog().Insert_ActivityLog(closed, "1", "0", DateTime.Now, "PKI_User", "CYNOVO PKI SIGN PDF", "contrato.pdf", "CynoVo PKI. Firma de Archivo PDF"));
+        }
+
         [Fact]
         public void strInsert_ListsTheTableColumnsInDeclaredOrder()
         {

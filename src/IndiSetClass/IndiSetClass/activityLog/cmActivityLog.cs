@@ -42,7 +42,7 @@ namespace IndiSetClass.activityLog
             }
             catch (Exception ex)
             {
-
+                throw;
             }
         }       
         #endregion        

@@ -22,6 +22,7 @@ namespace IndiSetClass.activityLog
                     "FROM sys.columns c " +
                     "LEFT OUTER JOIN sys.extended_properties ex ON ex.major_id = c.object_id AND ex.minor_id = c.column_id AND ex.name = 'MS_Description' " +
                     "WHERE OBJECTPROPERTY(c.object_id, 'IsMsShipped')=0 AND OBJECT_NAME(c.object_id) = @TableName " +
+                    "AND c.is_identity = 0 AND c.is_computed = 0 " +
                     "ORDER BY OBJECT_NAME(c.object_id), c.column_id";
 
             cmd = new cmDB_app();
