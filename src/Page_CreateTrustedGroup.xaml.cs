@@ -186,13 +186,14 @@ namespace appServicesPKI
       string Argumentos = "-n " + SubjectCertificado + sObjetos + " > c:\\MQ_CynoVo\\CreateCert.log";
      
       Boolean FilesOK = true;
+      Process procCert = null;
       string Executable = "C:\\MQ_CynoVo\\makecert.exe "+Argumentos;
 
       var processInfo = new ProcessStartInfo("cmd.exe", "/c " + Executable);
       processInfo.WindowStyle = ProcessWindowStyle.Hidden;
       processInfo.UseShellExecute = true;
       processInfo.Verb = "runas";
-      try { Process.Start(processInfo); }
+      try { procCert = Process.Start(processInfo); }
       catch (System.ComponentModel.Win32Exception w)
       {
         // That means the user clicked Cancel.
@@ -206,11 +207,17 @@ namespace appServicesPKI
         // Solo para aguardar hasta que exista el log.
         try
         {
-          new StreamReader(@"c:\MQ_CynoVo\CreateCert.log").ReadToEnd();
+          System.IO.File.ReadAllText(@"c:\MQ_CynoVo\CreateCert.log");
           SalirLoop = true;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+          // makecert terminó sin dejar el log (p. ej. no existe c:\MQ_CynoVo): no se espera más
+          if (procCert != null && procCert.HasExited && !System.IO.File.Exists(@"c:\MQ_CynoVo\CreateCert.log"))
+          {
+            MessageBox.Show(ex.Message);
+            FilesOK = false;
+          }
         }
       }
 
@@ -245,8 +252,8 @@ namespace appServicesPKI
             try
             { 
               var FechaAUD = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0') + " " + DateTime.Now.Hour.ToString() + ":" + DateTime.Now.Minute.ToString();
-              var FechaMax = DateTime.Now.Year + 10;
-              var FechaMaximaAUD = (FechaMax).ToString() + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0');
+              var FechaMax = DateTime.Now.AddYears(10);
+              var FechaMaximaAUD = FechaMax.Year.ToString() + FechaMax.Month.ToString().PadLeft(2, '0') + FechaMax.Day.ToString().PadLeft(2, '0');
 
               object[] Audit_Row = new object[9];
               Audit_Row[0] = acpCompany; // taCompany;
@@ -267,6 +274,7 @@ namespace appServicesPKI
               X509Store store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
               store.Open(OpenFlags.ReadOnly);
               collection = store.Certificates;
+              store.Close();
               X509Certificate2Collection fcollection = (X509Certificate2Collection)collection.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
 
               Data_Table = new string[collection.Count, 1];
@@ -276,6 +284,7 @@ namespace appServicesPKI
               }
 
               kFound = 0;
+              CertificateFound = false;
               for (int j = 0; j < collection.Count; j++)
               {
                 try
@@ -283,7 +292,7 @@ namespace appServicesPKI
                   string[] SubjectParts = Data_Table[j, 0].Split(',');
                   for (int k = 0; k < SubjectParts.Length; k++)
                   {
-                    if (SubjectParts[k].Contains("SERIALNUMBER") && SubjectParts[k].Contains(NumeroSERIALNumber))
+                    if (SubjectParts[k].Contains("SERIALNUMBER") && SubjectParts[k].Trim().EndsWith(" " + NumeroSERIALNumber))
                     {
                       CertificateFound = true;                    
                       kFound = j;
@@ -335,7 +344,7 @@ namespace appServicesPKI
               Obj_Param[0] = 700;
               Str_Param[1] = "@idEmpresa";
               Obj_Param[1] = acpCompany;
-              try { cmd.dba_NonQuery_Param(acpConnStr, strDB, Cant_Param, Str_Param, Obj_Param); } catch (Exception) { }
+              cmd.dba_NonQuery_Param(acpConnStr, strDB, Cant_Param, Str_Param, Obj_Param);
 
               strDB = "INSERT INTO secParam " +
                         "(idEmpresa, idParam, idOrden, Nombre, Numerico, Texto, Fecha, Logico) VALUES (" +

@@ -137,7 +137,10 @@ namespace appServicesPKI{
                     cert = (X509Certificate2)cert1;
                     if (Convert.ToDateTime(cert.GetEffectiveDateString())>=Fecha) {
                         var parts = cert1.Subject.Split(',');
+                        // Sin SERIALNUMBER en el sujeto, o con uno ya exportado, el archivo lleva la huella del certificado
+                        serialNumber = cert1.Thumbprint;
                         for (int i = 0; i < parts.Length; i++) if (parts[i].Contains("SERIALNUMBER=")) serialNumber = parts[i].Replace("SERIALNUMBER=", "").Trim();
+                        if (File.Exists(dir + serialNumber + ".PFX")) serialNumber += "_" + cert1.Thumbprint;
                         try
                         {
                             byte[] bytes = cert1.Export(X509ContentType.Pfx, strPassword);
@@ -150,6 +153,7 @@ namespace appServicesPKI{
                         }
                     }
                 }
+                store.Close();
 
                 int total = countOK + countBad;
                 lbMsg.Foreground = Brushes.Green;
@@ -165,7 +169,7 @@ namespace appServicesPKI{
                 lb22_nro.Visibility = Visibility.Visible;
 
                 //Guardar logs
-                DateTime FechaMysql = Convert.ToDateTime("31/12/2099");
+                DateTime FechaMysql = new DateTime(2099, 12, 31);
                 string FechaNow = System.DateTime.Now.Year.ToString() + System.DateTime.Now.Month.ToString().PadLeft(2, '0') + System.DateTime.Now.Day.ToString().PadLeft(2, '0') + " " + System.DateTime.Now.Hour.ToString() + ":" + System.DateTime.Now.Minute.ToString();
                 object[] tObj4 = new object[9];
                 tObj4[0] = acpCompany;
@@ -183,7 +187,12 @@ namespace appServicesPKI{
                 tObj4[8] = "Exportación Masiva de Certificados";
 
                 cmInsertElement_app cmI = new cmInsertElement_app();
+                try{
                 cmI.Insert_Element(acpConnStr, tObj4, "cynovo_TrustAudit", 9);
+                }
+                catch (Exception err){
+                    MessageBox.Show("ERROR. " + err.Message);
+                }
                 
 
             }

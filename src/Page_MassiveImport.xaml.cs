@@ -114,7 +114,8 @@ namespace appServicesPKI{
             foreach(FileInfo file in directory.GetFiles("*.*")){
                 try{
                     X509Certificate2Collection collection = new X509Certificate2Collection();
-                    collection.Import(dir + file.Name, tbPassword.Password, X509KeyStorageFlags.Exportable);
+                    collection.Import(dir + file.Name, tbPassword.Password, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet |
+                        (rb_IStoreLocal.IsChecked == true ? X509KeyStorageFlags.MachineKeySet : X509KeyStorageFlags.UserKeySet));
                     int count = collection.Count;
 
                     cert = collection[count-1];
@@ -128,6 +129,7 @@ namespace appServicesPKI{
                     countBad++;
                 }
             }
+            store.Close();
 
             int total = countOK + countBad;
             lbMsg.Foreground = Brushes.Green;
@@ -143,7 +145,7 @@ namespace appServicesPKI{
             lb45.Visibility = Visibility.Visible;
 
             //Guardar logs
-            DateTime FechaMysql = Convert.ToDateTime("31/12/2099");
+            DateTime FechaMysql = new DateTime(2099, 12, 31);
             string FechaNow = System.DateTime.Now.Year.ToString() + System.DateTime.Now.Month.ToString().PadLeft(2, '0') + System.DateTime.Now.Day.ToString().PadLeft(2, '0') + " " + System.DateTime.Now.Hour.ToString() + ":" + System.DateTime.Now.Minute.ToString();
             object[] tObj4 = new object[9];
             tObj4[0] = acpCompany;
@@ -161,7 +163,12 @@ namespace appServicesPKI{
             tObj4[8] = "Importación Masiva de Certificados";
 
             cmInsertElement_app cmI = new cmInsertElement_app();
+            try{
             cmI.Insert_Element(acpConnStr, tObj4, "cynovo_TrustAudit", 9);
+            }
+            catch (Exception err){
+                MessageBox.Show("ERROR. " + err.Message);
+            }
 
         }
 

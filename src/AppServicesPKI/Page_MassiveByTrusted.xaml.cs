@@ -75,6 +75,7 @@ namespace appServicesPKI
                     }
                 }
             }
+            pStor.Close();
             caNames.Sort();
             foreach (string caName in caNames)
             {
@@ -109,6 +110,7 @@ namespace appServicesPKI
 
             Cant_Creados = 0;
             Cant_Fallidos = 0;
+            string sError = "";
             foreach (DataRow row in dsDB.Tables[0].Rows)
             {
                 string pUser = row[0].ToString();
@@ -116,7 +118,18 @@ namespace appServicesPKI
                 {
                     continue;
                 }
-                if (ProcessCreateTrust(pUser))
+                bool creado;
+                try
+                {
+                    creado = ProcessCreateTrust(pUser);
+                }
+                catch (Exception err)
+                {
+                    // La base no respondió: los datos o la auditoría del usuario
+                    creado = false;
+                    sError = ". " + err.Message;
+                }
+                if (creado)
                 {
                     Cant_Creados++;
                 }
@@ -126,7 +139,7 @@ namespace appServicesPKI
                 }
             }
 
-            lbMsg.Content = "Certificados creados: " + Cant_Creados.ToString() + ". Con error: " + Cant_Fallidos.ToString();
+            lbMsg.Content = "Certificados creados: " + Cant_Creados.ToString() + ". Con error: " + Cant_Fallidos.ToString() + sError;
             lbMsg.Foreground = Cant_Fallidos == 0 ? Brushes.Green : Brushes.Red;
             lbMsg.Visibility = Visibility.Visible;
             buAccept.Visibility = Visibility.Hidden;
@@ -185,8 +198,8 @@ namespace appServicesPKI
             }
 
             string pTime = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0') + " " + DateTime.Now.Hour.ToString() + ":" + DateTime.Now.Minute.ToString();
-            int wAño = DateTime.Now.Year + 2;
-            string fEmit = wAño.ToString() + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0');
+            DateTime wAño = DateTime.Now.AddYears(2);
+            string fEmit = wAño.Year.ToString() + wAño.Month.ToString().PadLeft(2, '0') + wAño.Day.ToString().PadLeft(2, '0');
             object[] auditParam = new object[9];
             auditParam[0] = this.acpCompany;
             auditParam[1] = pTime;
@@ -204,16 +217,17 @@ namespace appServicesPKI
             string pSerial = "";
             X509Store sPublic = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             sPublic.Open(OpenFlags.ReadOnly);
-            foreach (X509Certificate2 x509 in sPublic.Certificates)
+            foreach (X509Certificate2 x509 in sPublic.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, false))
             {
                 foreach (string att in x509.Subject.Split(','))
                 {
-                    if (att.Contains("SERIALNUMBER") && att.Contains(pUser))
+                    if (att.Contains("SERIALNUMBER") && att.Trim().EndsWith(" " + pUser.Trim()))
                     {
                         pSerial = x509.SerialNumber;
                     }
                 }
             }
+            sPublic.Close();
 
             auditParam = new object[9];
             auditParam[0] = this.acpCompany;

@@ -107,7 +107,8 @@ namespace appServicesPKI
 
                     try
                     {
-                        certificate = new X509Certificate2(this.filePathPFX.Text, this.tbPFXpassword.Password);
+                        certificate = new X509Certificate2(this.filePathPFX.Text, this.tbPFXpassword.Password,
+                            X509KeyStorageFlags.PersistKeySet | (rbStoreLocalPFX.IsChecked.Value ? X509KeyStorageFlags.MachineKeySet : X509KeyStorageFlags.UserKeySet));
                         store.Open(OpenFlags.ReadWrite);
                         store.Add(certificate);
                         store.Close();
@@ -143,11 +144,16 @@ namespace appServicesPKI
                         cmInsertElement_app insElement = new cmInsertElement_app();
                         insElement.Insert_Element(this.acpConnStr, cElement, "cynovo_TrustAudit", 9);
                     }
-                    catch
+                    catch (Exception ex)
                     {
                         this.lbMsg.Visibility = Visibility.Visible;
                         this.lbMsg.Foreground = System.Windows.Media.Brushes.Red;
                         this.lbMsg.Content = "Error al guardar. La contraseña no es correcta o no tiene permisos para el almacén seleccionado";
+                        if (this.buImPFX.Visibility == Visibility.Hidden)
+                        {
+                            // El certificado ya se importó: lo que falló es la auditoría
+                            this.lbMsg.Content = "El Certificado se ha creado correctamente, pero no se registró la auditoría. " + ex.Message;
+                        }
                     }
                 }
                 else

@@ -120,6 +120,7 @@ namespace appServicesPKI {
 
                     }
                 }
+                pStor90.Close();
 
                 DataView dvPKI2 = dataTablePKI2.DefaultView;
                 dvPKI2.Sort = "CAname asc";
@@ -186,7 +187,7 @@ namespace appServicesPKI {
         }
         private void buAccept_Click(object sender, RoutedEventArgs e)
         {
-            if (cbAC.SelectedIndex == -1 | cbUser.SelectedIndex == -1)
+            if (cbAC.SelectedIndex == -1 | cbUser.SelectedIndex == -1 || cbUser.SelectedValue.ToString() == "[Seleccionar]")
             {
                 lbMsg.Content = "Hay datos que no se han seleccionado";
                 lbMsg.Foreground = Brushes.Red;
@@ -194,8 +195,14 @@ namespace appServicesPKI {
             }
             else
             {
-
+                try
+                {
                 this.ProcessCreateTrust();
+                }
+                catch (Exception err)
+                {
+                    System.Windows.MessageBox.Show("ERROR. " + err.Message);
+                }
             }
         }
 
@@ -269,6 +276,7 @@ namespace appServicesPKI {
                 }
             } catch (Exception ex) {
                 System.Windows.MessageBox.Show("Hay problemas con el control LOG. " + ex.Message);
+                return;
             }
 
             this.pServer = this.cbServer.Text;
@@ -301,10 +309,11 @@ namespace appServicesPKI {
             makeCert.WindowStyle = ProcessWindowStyle.Hidden;
             makeCert.UseShellExecute = true;
             makeCert.Verb = "runas";
+            Process procCert = null;
             try
             {
 
-                Process.Start(makeCert);
+                procCert = Process.Start(makeCert);
 
             }
             catch (System.ComponentModel.Win32Exception e)
@@ -324,9 +333,18 @@ namespace appServicesPKI {
                 {
                     StreamReader sr0 = new StreamReader("c:\\MQ_CynoVo\\CreateCert.log");
                     string strResultPowerShell2 = sr0.ReadToEnd();
+                    sr0.Close();
                     waitK = true;
                 }
-                catch (Exception) { }
+                catch (Exception ex)
+                {
+                    // makecert terminó sin dejar el log (p. ej. no existe c:\MQ_CynoVo): no se espera más
+                    if (procCert != null && procCert.HasExited && !File.Exists("c:\\MQ_CynoVo\\CreateCert.log"))
+                    {
+                        sNok = ex.Message;
+                        execPS = false;
+                    }
+                }
             }
 
 
@@ -397,8 +415,8 @@ namespace appServicesPKI {
             {
                lbMsg.Visibility = System.Windows.Visibility.Visible;
                 string pTime = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0') + " " + DateTime.Now.Hour.ToString() + ":" + DateTime.Now.Minute.ToString();
-                int wAño = DateTime.Now.Year + 2;
-                string fEmit = wAño.ToString() + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0');
+                DateTime wAño = DateTime.Now.AddYears(2);
+                string fEmit = wAño.Year.ToString() + wAño.Month.ToString().PadLeft(2, '0') + wAño.Day.ToString().PadLeft(2, '0');
                 object[] auditParam = new object[9];
                 auditParam[0] = this.acpCompany;
                 auditParam[1] = pTime;
@@ -419,7 +437,8 @@ namespace appServicesPKI {
                 // IMPORTAR CERTIFICADO
                 X509Store sPublic = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 sPublic.Open(OpenFlags.ReadOnly);
-                this.collection = sPublic.Certificates;
+                this.collection = sPublic.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
+                sPublic.Close();
                 X509Certificate2Collection fcollection = collection.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
 
                 this.Data_Table = new string[collection.Count, 1];
@@ -436,7 +455,7 @@ namespace appServicesPKI {
                         string[] att = this.Data_Table[i, 0].Split(',');
                         for (var j = 0; j < att.Length; j++)
                         {
-                            if (att[j].Contains("SERIALNUMBER") && att[j].Contains(this.pUser))
+                            if (att[j].Contains("SERIALNUMBER") && att[j].Trim().EndsWith(" " + this.pUser.Trim()))
                             {
                                 CertificateFound = true;
                                 kFound = i;
