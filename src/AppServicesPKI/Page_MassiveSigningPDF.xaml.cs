@@ -265,8 +265,8 @@ namespace appServicesPKI
                     this.lbProcessMessage.Content = "";
 
                     string cDate = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0') + " " + DateTime.Now.Hour.ToString() + ":" + DateTime.Now.Minute.ToString();
-                    int xyear = DateTime.Now.Year + 5;
-                    string endDate = xyear.ToString() + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0');
+                    DateTime xyear = DateTime.Now.AddYears(5);
+                    string endDate = xyear.Year.ToString() + xyear.Month.ToString().PadLeft(2, '0') + xyear.Day.ToString().PadLeft(2, '0');
 
                     lbFirTxt.Visibility = Visibility.Visible;
                     lbFirVal.Visibility = Visibility.Visible;
@@ -300,7 +300,10 @@ namespace appServicesPKI
                     cmInsertElement_app cmI = new cmInsertElement_app();
                     cmI.Insert_Element(acpConnStr, parameters, "cynovo_TrustAudit", 9);
                 }
-                catch { }
+                catch (Exception err)
+                {
+                    MessageBox.Show("ERROR. " + err.Message);
+                }
                 if (e.Cancelled == true)
                 {
                     lbProcessMessage.Foreground = System.Windows.Media.Brushes.Red;
@@ -334,9 +337,10 @@ namespace appServicesPKI
             x509Cert.PrivateKey = signerCert.PrivateKey;
             string dirToSign = this.DirSelected;    // Path to source PDF files
             DirectoryInfo di = new DirectoryInfo(dirToSign);
-            int totalFiles = di.GetFiles().Length;
+            int totalFiles = di.GetFiles("*.PDF").Length;
             FileInfo[] files = di.GetFiles("*.PDF");
             int processCount = 0;
+            int signedCount = 0;
             foreach (FileInfo file in files)
             {
                 processCount += 1;
@@ -380,13 +384,17 @@ namespace appServicesPKI
                     {
                         MessageBox.Show("Problemas firmando: " + nameOrigFile + ". Pista del error: " + rs, "PKI FIRMA MASIVA");
                     }
+                    else
+                    {
+                        signedCount += 1;
+                    }
                 }
                 catch (Exception er)
                 {
                     MessageBox.Show("Problemas firmando: " + nameOrigFile + ". Pista del error: " + er.ToString(), "PKI FIRMA MASIVA");
                 }
             }
-            this.Cant_Firmados = processCount;
+            this.Cant_Firmados = signedCount;
 
         }
 

@@ -352,8 +352,6 @@ namespace appServicesPKI
 
             string passToken = LogicaDeNegocio.PasswordUtil.GetHash(numero.ToString());
 
-            CambiarPassUsuario(tbCUIL.Text, passToken);
-
             // Obtengo el Mensaje
             string MailMessage = "";
             this.strDB = "SELECT Texto FROM secParam WHERE idParam = @idParam AND idOrden = @idOrden AND idEmpresa = @idEmpresa";
@@ -373,6 +371,15 @@ namespace appServicesPKI
             {
                 result = false;
             }
+
+            // Sin los textos del aviso el correo no llevaría la clave nueva: la clave no se cambia
+            if (!result || MailSubject == null || MailFromName == null || MailSubTitle == null || MailMessage == null)
+            {
+                this.lbMsg.Foreground = Brushes.Red;
+                this.lbMsg.Content = "El proceso ha finalizado con errores: no se pudieron leer los textos del aviso (secParam 801), la clave no se cambió";
+                return;
+            }
+            CambiarPassUsuario(tbCUIL.Text, passToken);
             MailMessage = MailMessage.Replace("XXXXXXXX", numero.ToString());
 
             // Inserto en HeadSendingMails
@@ -420,7 +427,8 @@ namespace appServicesPKI
                 MessageBox.Show("Error HeadSendingMails. " + ex1.Message, "CynoVo PKI Reenvío de aviso para firma de documentos", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
 
-            // Inserto en ItemSendingMails
+            // Inserto en ItemSendingMails, si se insertó su cabecera
+            if (result)
             try
             {
                 this.strDB = "INSERT INTO cynovo_ItemSendingMails (ismProcessCode, ismName, ismMail) " +

@@ -67,6 +67,11 @@ namespace appServicesPKI
         void DateChanged(object sender, SelectionChangedEventArgs e)
         {
             this.lbMsg.Visibility = Visibility.Hidden;
+            if (this.Calendar1.SelectedDate == null)
+            {
+                this.tbDate.Text = "";
+                return;
+            }
             this.tbDate.Text = this.Calendar1.SelectedDate.ToString();
             DateTime dxtoday = System.Convert.ToDateTime(this.tbDate.Text);
             this.tbDate.Text = (dxtoday.Day.ToString().PadLeft(2, '0') + "/" +
@@ -121,7 +126,7 @@ namespace appServicesPKI
                 this.Str_Param[0] = "@taAppCode";
                 this.Obj_Param[0] = lcProcess;
                 this.Str_Param[1] = "@taDate";
-                this.Obj_Param[1] = System.Convert.ToDateTime(this.tbDate.Text);
+                this.Obj_Param[1] = System.Convert.ToDateTime(this.tbDate.Text, new System.Globalization.CultureInfo("es-AR"));
                 this.Str_Param[2] = "@taCompany";
                 this.Obj_Param[2] = acpCompany;
 
@@ -182,13 +187,13 @@ namespace appServicesPKI
                     this.lbMsg.Content = "No hay registros para esta selección";
                 }
             }
-            catch
+            catch (Exception ex)
             {
                 this.lbProcessTitle.Visibility = Visibility.Hidden;
                 this.Calendar1.Visibility = Visibility.Visible;
                 this.lbMsg.Visibility = Visibility.Visible;
                 this.lbMsg.Foreground = System.Windows.Media.Brushes.Red;
-                this.lbMsg.Content = "Debe colocar una fecha válida";
+                this.lbMsg.Content = ex is FormatException ? "Debe colocar una fecha válida" : "ERROR. " + ex.Message;
             }
         }
 

@@ -251,9 +251,16 @@ namespace appServicesPKI
                                 #region Insert Audit
                                 // Insert Audit
                                 cmActivityLog actLog = new cmActivityLog();
+                                try
+                                {
                                 actLog.Insert_ActivityLog(acpConnStr, acpCompany, "0", DateTime.Now,
                                                         "PKI_User", "CYNOVO PKI SIGN PDF", FileSelectedName, 
                                                         "CynoVo PKI. Firma de Archivo PDF");
+                                }
+                                catch (Exception err)
+                                {
+                                    MessageBox.Show("ERROR. " + err.Message);
+                                }
                                 #endregion
 
                                 #region Inserta en cynovo_TrustAudit de la BD
@@ -271,9 +278,10 @@ namespace appServicesPKI
                                                     DateTime.Now.Hour.ToString() + ":" + 
                                                     DateTime.Now.Minute.ToString();
 
-                                string fValidTo = (DateTime.Now.Year + 5).ToString() +
-                                                    DateTime.Now.Month.ToString().PadLeft(2, '0') + 
-                                                    DateTime.Now.Day.ToString().PadLeft(2, '0');
+                                DateTime dValidTo = DateTime.Now.AddYears(5);
+                                string fValidTo = dValidTo.Year.ToString() +
+                                                    dValidTo.Month.ToString().PadLeft(2, '0') + 
+                                                    dValidTo.Day.ToString().PadLeft(2, '0');
 
                                 Object[] Valores = new Object[9];
                                 {
@@ -283,12 +291,13 @@ namespace appServicesPKI
                                     Valores[3] = "A";  //Aplicación de PKI
                                     Valores[4] = lbLoginName.Content;
 
+                                    Valores[5] = cert.Subject;
                                     string[] subArr = cert.Subject.Split(',');
                                     for (int i = 0; i < subArr.Length; i++)
                                     {
                                         if (subArr[i].Contains("CN="))
                                         {
-                                            Valores[5] = subArr[i].Remove(0, 3);
+                                            Valores[5] = subArr[i].Replace("CN=", "").Trim();
                                         }
                                     }
                                     if (Valores[5].ToString().Length > 25)
@@ -311,7 +320,14 @@ namespace appServicesPKI
                                 }
 
                                 cmInsertElement_app geb = new cmInsertElement_app();
+                                try
+                                {
                                 geb.Insert_Element(acpConnStr, Valores, "cynovo_TrustAudit", 9);
+                                }
+                                catch (Exception err)
+                                {
+                                    MessageBox.Show("ERROR. " + err.Message);
+                                }
                                 #endregion
                             }
                             else

@@ -147,9 +147,10 @@ namespace appServicesPKI
                                                     DateTime.Now.Hour.ToString() + ":" + 
                                                     DateTime.Now.Minute.ToString();
 
-                                string fValidTo = (DateTime.Now.Year + 5).ToString() +
-                                                    DateTime.Now.Month.ToString().PadLeft(2, '0') + 
-                                                    DateTime.Now.Day.ToString().PadLeft(2, '0');
+                                DateTime dValidTo = DateTime.Now.AddYears(5);
+                                string fValidTo = dValidTo.Year.ToString() +
+                                                    dValidTo.Month.ToString().PadLeft(2, '0') + 
+                                                    dValidTo.Day.ToString().PadLeft(2, '0');
 
                                 Object[] Valores = new Object[9];
                                 {
@@ -159,12 +160,13 @@ namespace appServicesPKI
                                     Valores[3] = "A";  //Aplicación de PKI
                                     Valores[4] = lbLoginName.Content;
 
+                                    Valores[5] = cert.Subject;
                                     string[] subArr = cert.Subject.Split(',');
                                     for (int i = 0; i < subArr.Length; i++)
                                     {
                                         if (subArr[i].Contains("CN="))
                                         {
-                                            Valores[5] = subArr[i].Remove(0, 3);
+                                            Valores[5] = subArr[i].Replace("CN=", "").Trim();
                                         }
                                     }
                                     if (Valores[5].ToString().Length > 25)
