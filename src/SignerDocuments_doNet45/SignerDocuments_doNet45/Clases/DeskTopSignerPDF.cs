@@ -85,15 +85,15 @@ namespace SignerDocuments
             var date = System.DateTime.Now;
             date = date.AddHours(gmt);
             string datos = "Sin Datos";
-            string[] aa = CertSelected.Subject.Split(',');
-            for (int i = 0; i < aa.Length; i++)
+            string[] subjectParts = CertSelected.Subject.Split(',');
+            for (int i = 0; i < subjectParts.Length; i++)
             {
-                if (aa[i].Contains("CN="))
+                if (subjectParts[i].Contains("CN="))
                 {
-                    datos = aa[i].Replace("CN=", "").Trim();
+                    datos = subjectParts[i].Replace("CN=", "").Trim();
                 }
             }
-            string RazonrazonSocial = "";
+            string RazonSocial = "";
             string Cargo = "";
             string refInfo = "";
             List<string> tSubject = GetSujectAlternativeName(CertSelected);
@@ -101,10 +101,10 @@ namespace SignerDocuments
             {
                 try
                 {
-                    RazonrazonSocial = "\nPersona Física: " + tSubject[0].ToUpper();
-                    refInfo = RazonrazonSocial;
+                    RazonSocial = "\nPersona Física: " + tSubject[0].ToUpper();
+                    refInfo = RazonSocial;
                     Cargo = "\nCargo: " + tSubject[2].ToUpper();
-                    refInfo = RazonrazonSocial + Cargo;
+                    refInfo = RazonSocial + Cargo;
                 }
                 catch (Exception ex)
                 {

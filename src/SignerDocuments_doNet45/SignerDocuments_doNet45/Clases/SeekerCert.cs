@@ -43,16 +43,16 @@ namespace SignerDocuments
             if (pUser == "" & pIssuerName != "")
             {
                 store.Open(OpenFlags.ReadOnly);
-                X509Certificate2Collection enumerator_PIIN = store.Certificates.Find(X509FindType.FindByIssuerName, pIssuerName, true);
-                X509Certificate2Collection collection_ = X509Certificate2UI.SelectFromCollection(enumerator_PIIN, "Seleccionar el Certificado para Firmar", "Pulse en Propiedades para ver el Titular", X509SelectionFlag.SingleSelection);
+                X509Certificate2Collection issuerCerts = store.Certificates.Find(X509FindType.FindByIssuerName, pIssuerName, true);
+                X509Certificate2Collection selection = X509Certificate2UI.SelectFromCollection(issuerCerts, "Seleccionar el Certificado para Firmar", "Pulse en Propiedades para ver el Titular", X509SelectionFlag.SingleSelection);
 
-                if (collection_.Count > 0)
+                if (selection.Count > 0)
                 {
                     try
                     {
-                        X509Certificate2Enumerator eee = collection_.GetEnumerator();
-                        eee.MoveNext();
-                        certSelected = eee.Current;
+                        X509Certificate2Enumerator enumerator = selection.GetEnumerator();
+                        enumerator.MoveNext();
+                        certSelected = enumerator.Current;
 
                         bool revocado = RevokeAnalize(new X509CertificateParser().ReadCertificate(certSelected.GetRawCertData()));
 
@@ -89,20 +89,20 @@ namespace SignerDocuments
             {
                 store.Open(OpenFlags.ReadOnly);
                 collection = store.Certificates.Find(X509FindType.FindByIssuerName, pIssuerName, true);
-                X509Certificate2Enumerator enumerator_PIIN = collection.GetEnumerator();
+                X509Certificate2Enumerator enumerator = collection.GetEnumerator();
                 Data_Table = new string[collection.Count, 1];
-                while (enumerator_PIIN.MoveNext())
+                while (enumerator.MoveNext())
                 {
-                    X509Certificate2 current = enumerator_PIIN.Current;
+                    X509Certificate2 current = enumerator.Current;
                     Data_Table[collection.IndexOf(current), 0] = current.Subject;
                 }
                 int kFoundOne = 0;
                 for (int k = 0; k < collection.Count; k++)
                 {
-                    string[] xy = Data_Table[k, 0].Split(',');
-                    for (int i = 0; i < xy.Length; i++)
+                    string[] subjectParts = Data_Table[k, 0].Split(',');
+                    for (int i = 0; i < subjectParts.Length; i++)
                     {
-                        if (xy[i].Contains("SERIALNUMBER") && (xy[i].Trim() == "SERIALNUMBER=" + pUser.Trim() || xy[i].Trim().EndsWith(" " + pUser.Trim())))
+                        if (subjectParts[i].Contains("SERIALNUMBER") && (subjectParts[i].Trim() == "SERIALNUMBER=" + pUser.Trim() || subjectParts[i].Trim().EndsWith(" " + pUser.Trim())))
                         {
                             CertificateFound = true;
                             kFoundOne = k;
@@ -142,14 +142,14 @@ namespace SignerDocuments
             {
                 store.Open(OpenFlags.ReadOnly);
                 collection = store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
-                var enumerator_All = X509Certificate2UI.SelectFromCollection(collection, "Seleccionar el Certificado para Firmar", "Pulse en Propiedades para ver el Titular", X509SelectionFlag.SingleSelection);
-                if (enumerator_All.Count > 0)
+                var selection = X509Certificate2UI.SelectFromCollection(collection, "Seleccionar el Certificado para Firmar", "Pulse en Propiedades para ver el Titular", X509SelectionFlag.SingleSelection);
+                if (selection.Count > 0)
                 {
                     try
                     {
-                        X509Certificate2Enumerator eee = enumerator_All.GetEnumerator();
-                        eee.MoveNext();
-                        certSelected = eee.Current;
+                        X509Certificate2Enumerator enumerator = selection.GetEnumerator();
+                        enumerator.MoveNext();
+                        certSelected = enumerator.Current;
                         bool revocado = RevokeAnalize(new X509CertificateParser().ReadCertificate(certSelected.GetRawCertData()));
 
                         if (!revocado | !seekRevoke)
@@ -183,25 +183,25 @@ namespace SignerDocuments
             if (pUser != "" & pIssuerName == "")
             {
                 store.Open(OpenFlags.ReadOnly);
-                collection = (store.Certificates);
+                collection = store.Certificates;
                 collection = collection.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
                 Data_Table = new string[collection.Count, 1];
-                X509Certificate2Enumerator enumerator_ = collection.GetEnumerator();
-                while (enumerator_.MoveNext())
+                X509Certificate2Enumerator enumerator = collection.GetEnumerator();
+                while (enumerator.MoveNext())
                 {
-                    X509Certificate2 current = enumerator_.Current;
+                    X509Certificate2 current = enumerator.Current;
                     Data_Table[collection.IndexOf(current), 0] = current.Subject;
                 }
                 kFound = 0;
-                for (int kAF = 0; kAF < collection.Count; kAF++)
+                for (int k = 0; k < collection.Count; k++)
                 {
-                    string[] xy = Data_Table[kAF, 0].Split(',');
-                    for (int i = 0; i < xy.Length; i++)
+                    string[] subjectParts = Data_Table[k, 0].Split(',');
+                    for (int i = 0; i < subjectParts.Length; i++)
                     {
-                        if (xy[i].Contains("SERIALNUMBER") && (xy[i].Trim() == "SERIALNUMBER=" + pUser.Trim() || xy[i].Trim().EndsWith(" " + pUser.Trim())))
+                        if (subjectParts[i].Contains("SERIALNUMBER") && (subjectParts[i].Trim() == "SERIALNUMBER=" + pUser.Trim() || subjectParts[i].Trim().EndsWith(" " + pUser.Trim())))
                         {
                             CertificateFound = true;
-                            kFound = kAF;
+                            kFound = k;
                         }
                     }
                 }

@@ -12,40 +12,39 @@ namespace SignerDocuments
     public class SignerDoc
     {
         #region PKCS#7 MENSAJE DETACHED FIRMA VS 2048
-        /// Procedimientoo para firmar cualquier tipo de archivo.
+        /// Procedimiento para firmar cualquier tipo de archivo.
         public bool SignNow7(X509Certificate2 certSelected, string filePathTextBox, string FileSigned, out string msg)
         {
-            bool flag2 = false;
+            bool signed = false;
             try
             {
                 BinaryReader binaryReader = new BinaryReader(new FileStream(filePathTextBox, FileMode.Open, FileAccess.Read));
-                long num1 = new FileInfo(filePathTextBox).Length;
-                byte[] numArray = binaryReader.ReadBytes((int)num1);
+                long fileLength = new FileInfo(filePathTextBox).Length;
+                byte[] fileBytes = binaryReader.ReadBytes((int)fileLength);
                 binaryReader.Close();
-                ContentInfo contentInfo = new ContentInfo(numArray);
-                SignedCms signedCm = new SignedCms(contentInfo, true);
-                CmsSigner issuerAndSerialNumber = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, certSelected);
+                ContentInfo contentInfo = new ContentInfo(fileBytes);
+                SignedCms signedCms = new SignedCms(contentInfo, true);
+                CmsSigner cmsSigner = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, certSelected);
 
-                issuerAndSerialNumber.SignedAttributes.Add(new Pkcs9SigningTime(DateTime.Now));
+                cmsSigner.SignedAttributes.Add(new Pkcs9SigningTime(DateTime.Now));
 
-                signedCm.ComputeSignature(issuerAndSerialNumber, false);
-                byte[] encodedMessage = signedCm.Encode();
-                flag2 = true;
+                signedCms.ComputeSignature(cmsSigner, false);
+                byte[] encodedMessage = signedCms.Encode();
+                signed = true;
 
                 using (Stream stream = File.Create(FileSigned))
                 {
-                    stream.Write(encodedMessage, 0, (int)encodedMessage.Length);
+                    stream.Write(encodedMessage, 0, encodedMessage.Length);
                     msg = "El componente resultó OK";
                 }
             }
-            catch (CryptographicException cryptographicException1)
+            catch (CryptographicException cryptographicException)
             {
-                CryptographicException cryptographicException = cryptographicException1;
                 msg = cryptographicException.Message;
-                flag2 = false;
+                signed = false;
 
             }
-            return flag2;
+            return signed;
         }
         #endregion
 
@@ -54,7 +53,7 @@ namespace SignerDocuments
 
         public bool SignNowXML(X509Certificate2 certSelected, string filePathTextBox, string FileSigned, out string mensaje)
         {
-            bool flag;
+            bool signed;
             XmlDocument xmlDocument = new XmlDocument()
             {
                 PreserveWhitespace = true
@@ -62,11 +61,10 @@ namespace SignerDocuments
             xmlDocument.Load(filePathTextBox);
             try
             {
-                X509Certificate2 x509Certificate2 = new X509Certificate2(certSelected);
-                X509Certificate2 x509Certificate21 = new X509Certificate2(x509Certificate2);
+                X509Certificate2 signingCert = new X509Certificate2(certSelected);
                 SignedXml signedXml = new SignedXml(xmlDocument)
                 {
-                    SigningKey = x509Certificate21.PrivateKey
+                    SigningKey = signingCert.PrivateKey
                 };
                 Reference reference = new Reference()
                 {
@@ -75,24 +73,23 @@ namespace SignerDocuments
                 reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
                 signedXml.AddReference(reference);
                 signedXml.KeyInfo = new KeyInfo();
-                signedXml.KeyInfo.AddClause(new KeyInfoX509Data(x509Certificate21, X509IncludeOption.WholeChain));
-                KeyInfoX509Data keyInfoX509Datum = new KeyInfoX509Data(x509Certificate21);
-                keyInfoX509Datum.AddSubjectName(x509Certificate21.SubjectName.Name);
-                signedXml.KeyInfo.AddClause(keyInfoX509Datum);
+                signedXml.KeyInfo.AddClause(new KeyInfoX509Data(signingCert, X509IncludeOption.WholeChain));
+                KeyInfoX509Data keyInfoX509Data = new KeyInfoX509Data(signingCert);
+                keyInfoX509Data.AddSubjectName(signingCert.SubjectName.Name);
+                signedXml.KeyInfo.AddClause(keyInfoX509Data);
                 signedXml.ComputeSignature();
                 XmlElement xml = signedXml.GetXml();
                 xmlDocument.DocumentElement.AppendChild(xmlDocument.ImportNode(xml, true));
                 xmlDocument.Save(FileSigned);
-                flag = true;
+                signed = true;
                 mensaje = "El componente resultó OK";
             }
-            catch (CryptographicException cryptographicException1)
+            catch (CryptographicException cryptographicException)
             {
-                CryptographicException cryptographicException = cryptographicException1;
                 mensaje = cryptographicException.Message;
-                flag = false;
+                signed = false;
             }
-            return flag;
+            return signed;
         }
         #endregion
     }
