@@ -92,40 +92,39 @@ namespace appServicesPKI {
                 cbDataBase.Text = sqlName;
                 cbFile.Text = "secUsuarios";
 
-                DataTable dataTablePKI2 = new DataTable();
-                DataColumn dataColPKI2 = new DataColumn();
-                dataColPKI2.ColumnName = "CAname";
-                dataTablePKI2.Columns.Add(dataColPKI2);
+                DataTable dataTablePKI = new DataTable();
+                DataColumn dataColPKI = new DataColumn();
+                dataColPKI.ColumnName = "CAname";
+                dataTablePKI.Columns.Add(dataColPKI);
 
-                X509Store pStor90 = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-                pStor90.Open(OpenFlags.ReadOnly);
-                X509Certificate2Collection pColl90 = pStor90.Certificates;
-                X509Certificate2Collection pColl91 = pStor90.Certificates;
-                foreach (X509Certificate2 cert90 in pColl90)
+                X509Store pStor = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+                pStor.Open(OpenFlags.ReadOnly);
+                X509Certificate2Collection pColl = pStor.Certificates;
+                foreach (X509Certificate2 cert in pColl)
                 {
-                    string keyKey = "";
-                    string[] subjectKey = cert90.Subject.Split(',');
+                    string caName = "";
+                    string[] subjectKey = cert.Subject.Split(',');
                     for (int i = 0; i < subjectKey.Length; i++)
                     {
                         if (subjectKey[i].Contains("CN="))
                         {
-                            keyKey = subjectKey[i].Replace("CN=", "").Trim();
+                            caName = subjectKey[i].Replace("CN=", "").Trim();
                         }
                     }
-                    if (keyKey != "")
+                    if (caName != "")
                     {
-                        DataRow rowElem = dataTablePKI2.NewRow();
-                        rowElem["CAname"] = keyKey;
-                        dataTablePKI2.Rows.Add(rowElem);
+                        DataRow rowElem = dataTablePKI.NewRow();
+                        rowElem["CAname"] = caName;
+                        dataTablePKI.Rows.Add(rowElem);
 
                     }
                 }
-                pStor90.Close();
+                pStor.Close();
 
-                DataView dvPKI2 = dataTablePKI2.DefaultView;
-                dvPKI2.Sort = "CAname asc";
-                DataTable sortPKI2 = dvPKI2.ToTable();
-                foreach (DataRow row in sortPKI2.Rows)
+                DataView dvPKI = dataTablePKI.DefaultView;
+                dvPKI.Sort = "CAname asc";
+                DataTable sortPKI = dvPKI.ToTable();
+                foreach (DataRow row in sortPKI.Rows)
                 {
                     this.cbAC.Items.Add(row[0].ToString());
                 }
@@ -138,14 +137,12 @@ namespace appServicesPKI {
                 cmd = new cmDB_app();
                 Cant_Param = 0;
                 dsDB = cmd.dba_DataSet_Param(acpConnStr, strDB, Cant_Param, Str_Param, Obj_Param);
-                DataTable dtU = new DataTable();
                 DataTable dtA = dsDB.Tables[0];
 
                 // Obtienen los usuarios de la tabla de trustaudit
                 strDB = "SELECT taSubject FROM cynovo_TrustAudit";
                 dsDB = cmd.dba_DataSet_Param(acpConnStr, strDB, Cant_Param, Str_Param, Obj_Param);
-                DataTable dtU2 = new DataTable();
-                dtU2 = dsDB.Tables[0];
+                DataTable dtTrusted = dsDB.Tables[0];
 
                 this.cbUser.DisplayMemberPath = "idUser";
                 this.cbUser.SelectedValuePath = "idUser";
@@ -161,7 +158,7 @@ namespace appServicesPKI {
                 {
                     Boolean pFound = false;
                     string pRow = row[0].ToString();
-                    foreach (DataRow row1 in dtU2.Rows)
+                    foreach (DataRow row1 in dtTrusted.Rows)
                     {
                         string pRow1 = row1[0].ToString();
                         if (pRow.Trim() == pRow1.Trim())
@@ -253,18 +250,18 @@ namespace appServicesPKI {
         }
 
         // Línea de makecert.exe del certificado personal del usuario, firmado por la Autoridad Certificante pAuto
-        internal static string MakeCertCommand(string caName90, string caSurname90, string caOu90, string caEmail90, string pStore, string pAuto)
+        internal static string MakeCertCommand(string caUser, string caUserName, string caOu, string caEmail, string pStore, string pAuto)
         {
-            string caCountry90 = "AR";
-            string caSubject90 = " \"CN=" + CmdSafe(caSurname90) + ", SERIALNUMBER=CUIL " + CmdSafe(caName90) + ", OU=" + CmdSafe(caOu90) + ", E=" + CmdSafe(caEmail90) + ", C=" + caCountry90 + "\" ";
-            string caInstalling90 = "-pe -ss my -sr " + CmdSafe(pStore) + " -sky exchange -m 24 -in";
+            string caCountry = "AR";
+            string caSubject = " \"CN=" + CmdSafe(caUserName) + ", SERIALNUMBER=CUIL " + CmdSafe(caUser) + ", OU=" + CmdSafe(caOu) + ", E=" + CmdSafe(caEmail) + ", C=" + caCountry + "\" ";
+            string caInstalling = "-pe -ss my -sr " + CmdSafe(pStore) + " -sky exchange -m 24 -in";
             string pACrep = "";
 
             pACrep = " \"" + CmdSafe(pAuto) + "\" ";
-            string caSigning90 = "-is root -ir " + CmdSafe(pStore) + " -a sha256 -eku 1.3.6.1.5.5.7.3.4,1.3.6.1.5.5.7.3.8,1.3.6.1.4.1.311.10.3.12 ";
+            string caSigning = "-is root -ir " + CmdSafe(pStore) + " -a sha256 -eku 1.3.6.1.5.5.7.3.4,1.3.6.1.5.5.7.3.8,1.3.6.1.4.1.311.10.3.12 ";
 
-            string caParams90 = "-n " + caSubject90 + caInstalling90 + pACrep + caSigning90 + " > c:\\MQ_CynoVo\\CreateCert.log";
-            return "C:\\MQ_CynoVo\\makecert.exe " + caParams90;
+            string caParams = "-n " + caSubject + caInstalling + pACrep + caSigning + " > c:\\MQ_CynoVo\\CreateCert.log";
+            return "C:\\MQ_CynoVo\\makecert.exe " + caParams;
         }
 
         private void ProcessCreateTrust()
@@ -298,13 +295,13 @@ namespace appServicesPKI {
             // create certificate
             const string CERT_CAPTION = "Certificado Personal";
 
-            string caName90 = this.pUser;
-            string caSurname90 = tbNomApe.Text;
-            string caOu90 = tbSector.Text;
-            string caEmail90 = tbEmail.Text;
-            string makeCERT90 = MakeCertCommand(caName90, caSurname90, caOu90, caEmail90, this.pStore, pAuto);
+            string caUser = this.pUser;
+            string caUserName = tbNomApe.Text;
+            string caOu = tbSector.Text;
+            string caEmail = tbEmail.Text;
+            string makeCertLine = MakeCertCommand(caUser, caUserName, caOu, caEmail, this.pStore, pAuto);
 
-            makeCert = new ProcessStartInfo("cmd.exe", "/c " + makeCERT90);
+            makeCert = new ProcessStartInfo("cmd.exe", "/c " + makeCertLine);
             // hide console window
             makeCert.WindowStyle = ProcessWindowStyle.Hidden;
             makeCert.UseShellExecute = true;
@@ -325,16 +322,16 @@ namespace appServicesPKI {
 
 
 
-            Boolean waitK = false;
+            Boolean logReady = false;
 
-            while (!waitK && execPS)
+            while (!logReady && execPS)
             {
                 try
                 {
                     StreamReader sr0 = new StreamReader("c:\\MQ_CynoVo\\CreateCert.log");
-                    string strResultPowerShell2 = sr0.ReadToEnd();
+                    sr0.ReadToEnd();
                     sr0.Close();
-                    waitK = true;
+                    logReady = true;
                 }
                 catch (Exception ex)
                 {
@@ -352,9 +349,9 @@ namespace appServicesPKI {
             if (execPS)
             {
                 StreamReader sr = new StreamReader("c:\\MQ_CynoVo\\CreateCert.log");
-                    string strResultPowerShell = sr.ReadToEnd();
+                    string strResult = sr.ReadToEnd();
                 sr.Close();
-                if (strResultPowerShell.Contains("lost") | strResultPowerShell.Contains("failed") | strResultPowerShell.Contains("cannot") | strResultPowerShell.Contains("No file matching"))
+                if (strResult.Contains("lost") | strResult.Contains("failed") | strResult.Contains("cannot") | strResult.Contains("No file matching"))
                 {
                     System.Windows.MessageBox.Show("Se han detectado problemas, revise los permisos y el certificado de la Autoridad Certificante",CERT_CAPTION );
                     lbMsg.Content = "El proceso finalizó en forma anómala";
@@ -383,7 +380,6 @@ namespace appServicesPKI {
 
 
 
-            var procB = new Process();
             makeCert = new ProcessStartInfo();
 
             // hide console window
@@ -439,7 +435,6 @@ namespace appServicesPKI {
                 sPublic.Open(OpenFlags.ReadOnly);
                 this.collection = sPublic.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
                 sPublic.Close();
-                X509Certificate2Collection fcollection = collection.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
 
                 this.Data_Table = new string[collection.Count, 1];
                 foreach (X509Certificate2 x509 in collection)

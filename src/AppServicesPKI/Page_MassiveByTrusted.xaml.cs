@@ -157,19 +157,19 @@ namespace appServicesPKI
             Obj_Param[0] = pUser;
             DataSet dsUser = cmd.dba_DataSet_Param(acpConnStr, strDB, Cant_Param, Str_Param, Obj_Param);
 
-            string caSurname = pUser;
+            string caUserName = pUser;
             string caOu = "sin especificar";
             string caEmail = "sin especificar";
             if (cmd.Cant > 0)
             {
-                caSurname = dsUser.Tables[0].Rows[0]["UserName"].ToString();
+                caUserName = dsUser.Tables[0].Rows[0]["UserName"].ToString();
                 caOu = dsUser.Tables[0].Rows[0]["arNombre"].ToString();
                 caEmail = dsUser.Tables[0].Rows[0]["Correo"].ToString();
             }
 
-            string makeCERT = Page_CreateByTrusted.MakeCertCommand(pUser, caSurname, caOu, caEmail, this.pStore, this.pAC);
+            string makeCertLine = Page_CreateByTrusted.MakeCertCommand(pUser, caUserName, caOu, caEmail, this.pStore, this.pAC);
 
-            ProcessStartInfo makeCert = new ProcessStartInfo("cmd.exe", "/c " + makeCERT);
+            ProcessStartInfo makeCert = new ProcessStartInfo("cmd.exe", "/c " + makeCertLine);
             makeCert.WindowStyle = ProcessWindowStyle.Hidden;
             makeCert.UseShellExecute = true;
             makeCert.Verb = "runas";
