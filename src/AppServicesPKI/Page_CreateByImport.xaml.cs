@@ -85,7 +85,7 @@ namespace appServicesPKI
             var result = dlg.ShowDialog();
             if (result == true)
             {
-                filePathPFX.Text = dlg.FileName.ToString();
+                filePathPFX.Text = dlg.FileName;
             }
         }
 

@@ -75,12 +75,12 @@ namespace appServicesPKI
     {
 
       string sCaracteres = "0123456789abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ";
-      Boolean Errors = true;
+      Boolean CharsOK = true;
       for (int k = 0; k < tbNewGC.Text.Length; k++)
       {
-        if (sCaracteres.Contains(tbNewGC.Text.Substring(k, 1)) == false) { Errors = false; }
+        if (sCaracteres.Contains(tbNewGC.Text.Substring(k, 1)) == false) { CharsOK = false; }
       }
-      if (Errors == false)
+      if (CharsOK == false)
       {
         lbMsg.Foreground = System.Windows.Media.Brushes.Red;
         lbMsg.Visibility = Visibility.Visible;
@@ -275,7 +275,6 @@ namespace appServicesPKI
               store.Open(OpenFlags.ReadOnly);
               collection = store.Certificates;
               store.Close();
-              X509Certificate2Collection fcollection = (X509Certificate2Collection)collection.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
 
               Data_Table = new string[collection.Count, 1];
               foreach (X509Certificate2 x509 in collection)
@@ -380,9 +379,9 @@ namespace appServicesPKI
               cmd.dba_NonQuery_Param(acpConnStr, strDB, Cant_Param, Str_Param, Obj_Param);
 
             }
-            catch (Exception ex5)
+            catch (Exception ex)
             {
-              System.Windows.MessageBox.Show("Grabando Auditoría. Error: " + ex5.Message);
+              System.Windows.MessageBox.Show("Grabando Auditoría. Error: " + ex.Message);
             }
             //***********************************************************************************************
             //                               FIN - Grabar Auditoría Tabla cynovo_TrustAudit

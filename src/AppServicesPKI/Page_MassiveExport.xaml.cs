@@ -47,13 +47,13 @@ namespace appServicesPKI{
             acpVersion = (string)Application.Current.Properties["acpVersion"];
             acpCompany = (string)Application.Current.Properties["acpCompanyCode"];
 
-            BitmapImage bi3 = new BitmapImage();
+            BitmapImage logo = new BitmapImage();
             // BitmapImage.UriSource must be in a BeginInit/EndInit block.
-            bi3.BeginInit();
-            bi3.UriSource = new Uri(acpSiteURL + "LogoClienteServices.png", UriKind.Absolute);
-            bi3.EndInit();
+            logo.BeginInit();
+            logo.UriSource = new Uri(acpSiteURL + "LogoClienteServices.png", UriKind.Absolute);
+            logo.EndInit();
             // Set the image source.
-            ImageClient.Source = bi3;
+            ImageClient.Source = logo;
 
             lbVersion.Content = acpVersion;
 
@@ -106,16 +106,16 @@ namespace appServicesPKI{
                 lbMsg.Content = "Debe colocar una fecha de selección.";
                 return;
             }
-            bool WrongDate = true;
+            bool DateOK = true;
             try{
                 Fecha = Convert.ToDateTime(tbDate.Text);
             }
             catch (Exception){
-                WrongDate = false;
+                DateOK = false;
                 lbMsg.Visibility = Visibility.Visible;
                 lbMsg.Content = "Debe colocar una fecha válida.";
             }
-            if (WrongDate) {
+            if (DateOK) {
 
                 string serialNumber = "";
                 int countOK         = 0;
@@ -134,7 +134,7 @@ namespace appServicesPKI{
 
                 store.Open(OpenFlags.ReadOnly);
                 foreach (X509Certificate2 cert1 in store.Certificates){
-                    cert = (X509Certificate2)cert1;
+                    cert = cert1;
                     if (Convert.ToDateTime(cert.GetEffectiveDateString())>=Fecha) {
                         var parts = cert1.Subject.Split(',');
                         // Sin SERIALNUMBER en el sujeto, o con uno ya exportado, el archivo lleva la huella del certificado
@@ -169,26 +169,26 @@ namespace appServicesPKI{
                 lb22_nro.Visibility = Visibility.Visible;
 
                 //Guardar logs
-                DateTime FechaMysql = new DateTime(2099, 12, 31);
+                DateTime FechaMaxima = new DateTime(2099, 12, 31);
                 string FechaNow = System.DateTime.Now.Year.ToString() + System.DateTime.Now.Month.ToString().PadLeft(2, '0') + System.DateTime.Now.Day.ToString().PadLeft(2, '0') + " " + System.DateTime.Now.Hour.ToString() + ":" + System.DateTime.Now.Minute.ToString();
-                object[] tObj4 = new object[9];
-                tObj4[0] = acpCompany;
-                tObj4[1] = FechaNow;
-                tObj4[2] = "CERT_EMASS";
-                tObj4[3] = "E";
-                tObj4[4] = lbLoginName.Content;
-                tObj4[5] = store.Location.ToString();
+                object[] Audit_Row = new object[9];
+                Audit_Row[0] = acpCompany;
+                Audit_Row[1] = FechaNow;
+                Audit_Row[2] = "CERT_EMASS";
+                Audit_Row[3] = "E";
+                Audit_Row[4] = lbLoginName.Content;
+                Audit_Row[5] = store.Location.ToString();
                 if (store.Location.ToString().Length>25)
-                    tObj4[5] = store.Location.ToString().Substring(0, 25);
-                tObj4[6] = FechaMysql.Year.ToString() + FechaMysql.Month.ToString().PadLeft(2, '0') + FechaMysql.Day.ToString().PadLeft(2, '0');
-                tObj4[7] = cert != null ? cert.Issuer : "";
+                    Audit_Row[5] = store.Location.ToString().Substring(0, 25);
+                Audit_Row[6] = FechaMaxima.Year.ToString() + FechaMaxima.Month.ToString().PadLeft(2, '0') + FechaMaxima.Day.ToString().PadLeft(2, '0');
+                Audit_Row[7] = cert != null ? cert.Issuer : "";
                 if (cert != null && cert.Issuer.Length > 50)
-                    tObj4[7] = cert.Issuer.Substring(0, 50);
-                tObj4[8] = "Exportación Masiva de Certificados";
+                    Audit_Row[7] = cert.Issuer.Substring(0, 50);
+                Audit_Row[8] = "Exportación Masiva de Certificados";
 
                 cmInsertElement_app cmI = new cmInsertElement_app();
                 try{
-                cmI.Insert_Element(acpConnStr, tObj4, "cynovo_TrustAudit", 9);
+                cmI.Insert_Element(acpConnStr, Audit_Row, "cynovo_TrustAudit", 9);
                 }
                 catch (Exception err){
                     MessageBox.Show("ERROR. " + err.Message);

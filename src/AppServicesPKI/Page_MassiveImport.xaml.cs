@@ -46,13 +46,13 @@ namespace appServicesPKI{
             acpVersion = (string)Application.Current.Properties["acpVersion"];
             acpCompany = (string)Application.Current.Properties["acpCompanyCode"];
 
-            BitmapImage bi3 = new BitmapImage();
+            BitmapImage logo = new BitmapImage();
             // BitmapImage.UriSource must be in a BeginInit/EndInit block.
-            bi3.BeginInit();
-            bi3.UriSource = new Uri(acpSiteURL + "LogoClienteServices.png", UriKind.Absolute);
-            bi3.EndInit();
+            logo.BeginInit();
+            logo.UriSource = new Uri(acpSiteURL + "LogoClienteServices.png", UriKind.Absolute);
+            logo.EndInit();
             // Set the image source.
-            ImageClient.Source = bi3;
+            ImageClient.Source = logo;
 
             lbVersion.Content = acpVersion;
 
@@ -145,26 +145,26 @@ namespace appServicesPKI{
             lb45.Visibility = Visibility.Visible;
 
             //Guardar logs
-            DateTime FechaMysql = new DateTime(2099, 12, 31);
+            DateTime FechaMaxima = new DateTime(2099, 12, 31);
             string FechaNow = System.DateTime.Now.Year.ToString() + System.DateTime.Now.Month.ToString().PadLeft(2, '0') + System.DateTime.Now.Day.ToString().PadLeft(2, '0') + " " + System.DateTime.Now.Hour.ToString() + ":" + System.DateTime.Now.Minute.ToString();
-            object[] tObj4 = new object[9];
-            tObj4[0] = acpCompany;
-            tObj4[1] = FechaNow;
-            tObj4[2] = "CERT_IMASS";
-            tObj4[3] = "I";
-            tObj4[4] = lbLoginName.Content;
-            tObj4[5] = store.Location.ToString();
+            object[] Audit_Row = new object[9];
+            Audit_Row[0] = acpCompany;
+            Audit_Row[1] = FechaNow;
+            Audit_Row[2] = "CERT_IMASS";
+            Audit_Row[3] = "I";
+            Audit_Row[4] = lbLoginName.Content;
+            Audit_Row[5] = store.Location.ToString();
             if (store.Location.ToString().Length > 25)
-                tObj4[5] = store.Location.ToString().Substring(0, 25);
-            tObj4[6] = FechaMysql.Year.ToString() + FechaMysql.Month.ToString().PadLeft(2, '0') + FechaMysql.Day.ToString().PadLeft(2, '0');
-            tObj4[7] = cert != null ? cert.Issuer : "";
+                Audit_Row[5] = store.Location.ToString().Substring(0, 25);
+            Audit_Row[6] = FechaMaxima.Year.ToString() + FechaMaxima.Month.ToString().PadLeft(2, '0') + FechaMaxima.Day.ToString().PadLeft(2, '0');
+            Audit_Row[7] = cert != null ? cert.Issuer : "";
             if (cert != null && cert.Issuer.Length > 50)
-                tObj4[7] = cert.Issuer.Substring(0, 50);
-            tObj4[8] = "Importación Masiva de Certificados";
+                Audit_Row[7] = cert.Issuer.Substring(0, 50);
+            Audit_Row[8] = "Importación Masiva de Certificados";
 
             cmInsertElement_app cmI = new cmInsertElement_app();
             try{
-            cmI.Insert_Element(acpConnStr, tObj4, "cynovo_TrustAudit", 9);
+            cmI.Insert_Element(acpConnStr, Audit_Row, "cynovo_TrustAudit", 9);
             }
             catch (Exception err){
                 MessageBox.Show("ERROR. " + err.Message);

@@ -66,11 +66,11 @@ namespace appServicesPKI
             acpVersion = (string)System.Windows.Application.Current.Properties["acpVersion"];
             this.acpCompany = (string)System.Windows.Application.Current.Properties["acpCompanyCode"];
 
-            System.Windows.Media.Imaging.BitmapImage biC = new System.Windows.Media.Imaging.BitmapImage();
-            biC.BeginInit();
-            biC.UriSource = new Uri(acpSiteURL + "LogoClienteServices.png", UriKind.Absolute);
-            biC.EndInit();
-            ImageClient.Source = biC;
+            System.Windows.Media.Imaging.BitmapImage logo = new System.Windows.Media.Imaging.BitmapImage();
+            logo.BeginInit();
+            logo.UriSource = new Uri(acpSiteURL + "LogoClienteServices.png", UriKind.Absolute);
+            logo.EndInit();
+            ImageClient.Source = logo;
             lbVersion.Content = acpVersion;
             CargaDDL = false;
             InitializeVariable();
@@ -197,10 +197,10 @@ namespace appServicesPKI
                 {
                     StoreCert = "Local";
                 }
-                this.sfilePathSigned = (string)filePathSigned.Text;
+                this.sfilePathSigned = filePathSigned.Text;
                 this.sOtherDirectory = OtherDirectory.IsChecked.Value;
                 this.sSignedNamePDF = SignedNamePDF.IsChecked.Value;
-                this.DirSelected = (string)tbSignMassiveDir.Text;
+                this.DirSelected = tbSignMassiveDir.Text;
                 // Métodos background worker
 
                 lbProcessMessage.Visibility = Visibility.Visible;
@@ -332,9 +332,6 @@ namespace appServicesPKI
             string destFile;
             int percent;
 
-            X509Certificate2 signerCert = new X509Certificate2(certSelected.Handle);
-            X509Certificate2 x509Cert = new X509Certificate2(new X509Certificate2(signerCert.RawData, "", X509KeyStorageFlags.UserKeySet));
-            x509Cert.PrivateKey = signerCert.PrivateKey;
             string dirToSign = this.DirSelected;    // Path to source PDF files
             DirectoryInfo di = new DirectoryInfo(dirToSign);
             int totalFiles = di.GetFiles("*.PDF").Length;

@@ -107,11 +107,11 @@ namespace appServicesPKI
             acpVersion = (string)System.Windows.Application.Current.Properties["acpVersion"];
 
             // Cargar Logo Cliente
-            BitmapImage bi1 = new BitmapImage();
-            bi1.BeginInit();
-            bi1.UriSource = new Uri(acpSiteURL + "LogoClienteServices.png", UriKind.Absolute);
-            bi1.EndInit();
-            ImageClient.Source = bi1;
+            BitmapImage logo = new BitmapImage();
+            logo.BeginInit();
+            logo.UriSource = new Uri(acpSiteURL + "LogoClienteServices.png", UriKind.Absolute);
+            logo.EndInit();
+            ImageClient.Source = logo;
 
             lbVersion.Content = acpVersion;
 
@@ -161,10 +161,10 @@ namespace appServicesPKI
             foreach (DataRow dr in this.dsDB.Tables[0].Rows)
             {
 
-                ComboBoxItem que = new ComboBoxItem();
-                que.Content = dr["Name"].ToString();
-                que.Tag = dr["idUser"].ToString();
-                cbUser.Items.Add(que);
+                ComboBoxItem item = new ComboBoxItem();
+                item.Content = dr["Name"].ToString();
+                item.Tag = dr["idUser"].ToString();
+                cbUser.Items.Add(item);
             }
 
             this.lbMsg.Content = "";
@@ -400,19 +400,19 @@ namespace appServicesPKI
             this.Str_Param[5] = "@hsmMessage";
             this.Obj_Param[5] = MailMessage + "<br /><br /><a href=" + acpSiteURL + ">presione aquí para ingresar</a>";
             this.Str_Param[6] = "@hsmURLlogo";
-            BitmapImage bi1 = new BitmapImage();
+            BitmapImage logo = new BitmapImage();
             try
             {
-                bi1.BeginInit();
-                bi1.UriSource = new Uri(acpSiteURL + "/Contexto/Images/LogoE" + acpCompanyCode.ToString().PadLeft(6, '0') + ".png", UriKind.Absolute);
-                bi1.EndInit();
-                this.Obj_Param[6] = acpSiteURL + "/Contexto/Images/LogoE" + acpCompanyCode.ToString().PadLeft(6, '0') + ".png";
+                logo.BeginInit();
+                logo.UriSource = new Uri(acpSiteURL + "/Contexto/Images/LogoE" + acpCompanyCode.PadLeft(6, '0') + ".png", UriKind.Absolute);
+                logo.EndInit();
+                this.Obj_Param[6] = acpSiteURL + "/Contexto/Images/LogoE" + acpCompanyCode.PadLeft(6, '0') + ".png";
             }
             catch (Exception)
             {
-                bi1.BeginInit();
-                bi1.UriSource = new Uri(acpSiteURL + "/Contexto/Images/LogoE000000.png", UriKind.Absolute);
-                bi1.EndInit();
+                logo.BeginInit();
+                logo.UriSource = new Uri(acpSiteURL + "/Contexto/Images/LogoE000000.png", UriKind.Absolute);
+                logo.EndInit();
                 this.Obj_Param[6] = acpSiteURL + "/Contexto/Images/LogoE000000.png";
             }
             this.Str_Param[7] = "@hsmStatus";
@@ -421,10 +421,10 @@ namespace appServicesPKI
             {
                 cmd2.dba_NonQuery_Param(connStr_cynovo, this.strDB, this.Cant_Param, this.Str_Param, this.Obj_Param);
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
                 result = false;
-                MessageBox.Show("Error HeadSendingMails. " + ex1.Message, "CynoVo PKI Reenvío de aviso para firma de documentos", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show("Error HeadSendingMails. " + ex.Message, "CynoVo PKI Reenvío de aviso para firma de documentos", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
 
             // Inserto en ItemSendingMails, si se insertó su cabecera
@@ -444,10 +444,10 @@ namespace appServicesPKI
 
                 cmd3.dba_NonQuery_Param(connStr_cynovo, this.strDB, this.Cant_Param, this.Str_Param, this.Obj_Param);
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
                 result = false;
-                MessageBox.Show("Error ItemSendingMails. " + ex3.Message + " Empresa: " + acpCompanyCode + " Cliente: " + tbCUIL.Text, "CynoVo PKI Reenvío de aviso para firma de documentos", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show("Error ItemSendingMails. " + ex.Message + " Empresa: " + acpCompanyCode + " Cliente: " + tbCUIL.Text, "CynoVo PKI Reenvío de aviso para firma de documentos", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             this.buUpdate.Visibility = Visibility.Hidden;
 

@@ -131,7 +131,7 @@ namespace appServicesPKI
                 int DirLength = openPicker.FileName.Length;
                 int NameLength = FileSelectedName.Length;
 
-                string CharExtra1 = openPicker.FileName.Remove(DirLength - NameLength, NameLength);
+                string FileSelectedDir = openPicker.FileName.Remove(DirLength - NameLength, NameLength);
                 // -------------------------------------------------
 
                 if (rbSameName.IsChecked == true && rbSameDirectory.IsChecked == true)
@@ -181,7 +181,7 @@ namespace appServicesPKI
                     }
                     else
                     {
-                        FileSigned = CharExtra1 + "\\" + FileSigned;
+                        FileSigned = FileSelectedDir + "\\" + FileSigned;
                         ok = true;
                     }
                 }

@@ -86,9 +86,9 @@ namespace appServicesPKI
             openPicker.Filter = "xml Files|*.xml;*.XML";
             if (openPicker.ShowDialog() == true)
             {
-                filePathTextBox.Text = openPicker.FileName.ToString();
+                filePathTextBox.Text = openPicker.FileName;
 
-                FileSigned = openPicker.FileName.ToString();
+                FileSigned = openPicker.FileName;
 
                 FileInfo ArchPath = new FileInfo(FileSigned);
                 string Extension = ArchPath.Extension;
