@@ -36,14 +36,7 @@ namespace IndiSetClass.activityLog
             Obj_Param[5] = logDocumentName;
             Str_Param[6] = "@logRemarks";
             Obj_Param[6] = logRemarks;
-            try
-            {
-                cmd.dba_NonQuery_Param(connStr, strDB, Cant_Param, Str_Param, Obj_Param);
-            }
-            catch (Exception ex)
-            {
-                throw;
-            }
+            cmd.dba_NonQuery_Param(connStr, strDB, Cant_Param, Str_Param, Obj_Param);
         }       
         #endregion        
     }

@@ -39,14 +39,7 @@ namespace IndiSetClass.activityLog
             }
 
             Cant_Param = Cant_Element;
-            try
-            {
-                cmd.dba_NonQuery_Param(ConnStr, strDB, Cant_Param, Str_Param, Obj_Param);
-            }
-            catch (Exception ex)
-            {
-                throw;
-            }
+            cmd.dba_NonQuery_Param(ConnStr, strDB, Cant_Param, Str_Param, Obj_Param);
 
         }
     }
