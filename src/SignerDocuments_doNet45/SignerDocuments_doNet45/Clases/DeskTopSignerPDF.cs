@@ -96,7 +96,7 @@ namespace SignerDocuments
             string RazonSocial = "";
             string Cargo = "";
             string refInfo = "";
-            List<string> tSubject = GetSujectAlternativeName(CertSelected);
+            List<string> tSubject = GetSubjectAlternativeName(CertSelected);
             if (tSubject.Count > 0)
             {
                 try
@@ -229,7 +229,7 @@ namespace SignerDocuments
 
 
         #region OTRAS FUNCIONES
-        private static List<string> GetSujectAlternativeName(X509Certificate2 cert)
+        private static List<string> GetSubjectAlternativeName(X509Certificate2 cert)
         {
             List<string> list = new List<string>();
             try
