@@ -102,7 +102,7 @@ namespace SignerDocuments
                     string[] subjectParts = Data_Table[k, 0].Split(',');
                     for (int i = 0; i < subjectParts.Length; i++)
                     {
-                        if (subjectParts[i].Contains("SERIALNUMBER") && (subjectParts[i].Trim() == "SERIALNUMBER=" + pUser.Trim() || subjectParts[i].Trim().EndsWith(" " + pUser.Trim())))
+                        if (IsUserSerialNumber(subjectParts[i], pUser))
                         {
                             CertificateFound = true;
                             kFoundOne = k;
@@ -183,8 +183,7 @@ namespace SignerDocuments
             if (pUser != "" & pIssuerName == "")
             {
                 store.Open(OpenFlags.ReadOnly);
-                collection = store.Certificates;
-                collection = collection.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
+                collection = store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
                 Data_Table = new string[collection.Count, 1];
                 X509Certificate2Enumerator enumerator = collection.GetEnumerator();
                 while (enumerator.MoveNext())
@@ -198,7 +197,7 @@ namespace SignerDocuments
                     string[] subjectParts = Data_Table[k, 0].Split(',');
                     for (int i = 0; i < subjectParts.Length; i++)
                     {
-                        if (subjectParts[i].Contains("SERIALNUMBER") && (subjectParts[i].Trim() == "SERIALNUMBER=" + pUser.Trim() || subjectParts[i].Trim().EndsWith(" " + pUser.Trim())))
+                        if (IsUserSerialNumber(subjectParts[i], pUser))
                         {
                             CertificateFound = true;
                             kFound = k;
@@ -237,6 +236,12 @@ namespace SignerDocuments
             store.Close();
         }
         
+        // El SERIALNUMBER del sujeto es el del usuario: "SERIALNUMBER=<usuario>" o "SERIALNUMBER=CUIL <usuario>"
+        private static bool IsUserSerialNumber(string subjectPart, string pUser)
+        {
+            return subjectPart.Contains("SERIALNUMBER") && (subjectPart.Trim() == "SERIALNUMBER=" + pUser.Trim() || subjectPart.Trim().EndsWith(" " + pUser.Trim()));
+        }
+
         //REVOCAR/REVOKE  -------- 
         static private bool RevokeAnalize(Org.BouncyCastle.X509.X509Certificate certi)
         {
